@@ -1,0 +1,12 @@
+using Game.Systems;
+using UnityEngine;
+
+namespace Game.Data
+{
+    public enum EventTriggerTiming
+    {
+        None = 0,
+        AfterTitle = 1,
+        AfterResult = 2
+    }
+}
