@@ -1543,7 +1543,7 @@ namespace Game.Controllers
                 playerTransform,
                 enemyProjectilePool,
                 stageTimelineData,
-                asBoss: false,
+                bossMode: false,
                 hpOverride: Mathf.Max(0.1f, pattern.summonTurretHp),
                 fireIntervalOverride: stageTimelineData.EnemyFireInterval);
             summonFailureArmed = summonedTurret != null && summonedTurret.IsActive;

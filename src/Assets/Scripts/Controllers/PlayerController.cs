@@ -102,10 +102,10 @@ namespace Game.Controllers
                 ProjectileOwner.Player,
                 stageTimelineData.PlayerShotDamage + shotDamageAdd,
                 stageTimelineData.PlayerProjectileLifetimeSeconds,
-                tint: null,
-                scale: 1f,
-                sprite: shotSprite,
-                visualWorldSize: shotVisualWorldSize);
+                visualProfile: null,
+                scaleMultiplier: 1f,
+                spriteOverride: shotSprite,
+                spriteWorldSize: shotVisualWorldSize);
         }
 
         private void ApplyMaskInteraction()

@@ -404,8 +404,8 @@ namespace Game.Systems
                     ProjectileOwner.Player,
                     balanceConfig.PlayerBitShotDamage,
                     balanceConfig.PlayerBitProjectileLifetimeSeconds,
-                    visualSprite: bitShotSprite,
-                    visualSizeWorld: balanceConfig.PlayerBitShotVisualWorldSize);
+                    spriteOverride: bitShotSprite,
+                    spriteWorldSize: balanceConfig.PlayerBitShotVisualWorldSize);
             }
         }
 

@@ -403,6 +403,7 @@ namespace Game.Data
 
         public enum MobMoveMode
         {
+            None,
             StraightDown,
             Fixed,
             RandomRange,
@@ -429,6 +430,7 @@ namespace Game.Data
         public enum LaserTargetMode
         {
             TrackThenLock,
+            TrackingToLock = TrackThenLock,
             FixedArea
         }
 
@@ -443,6 +445,7 @@ namespace Game.Data
         public enum EffectStrikeTargetMode
         {
             FixedOffset,
+            FixedWorldOffset = FixedOffset,
             RandomRange,
             PlayerPosition
         }

@@ -229,7 +229,7 @@ namespace Game.Systems
             }
 
             generatedTexture.SetPixels(pixels);
-            generatedTexture.Apply(false, immutable: true);
+            generatedTexture.Apply(false, makeNoLongerReadable: true);
 
             generatedSprite = Sprite.Create(
                 generatedTexture,
