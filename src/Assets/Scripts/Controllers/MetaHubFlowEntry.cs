@@ -74,6 +74,25 @@ namespace Game.Controllers
             }
 
             TickUpgradePurchaseInput();
+            if (!enableDebugEdit)
+            {
+                return;
+            }
+
+            if (Input.GetKeyDown(loopMinusKey) || Input.GetKeyDown(loopPlusKey))
+            {
+                TryAdjustLoopCount(Input.GetKeyDown(loopPlusKey) ? Mathf.Max(1, loopEditStep) : -Mathf.Max(1, loopEditStep));
+            }
+
+            if (Input.GetKeyDown(walletMinusKey) || Input.GetKeyDown(walletPlusKey))
+            {
+                AdjustWalletForDebug(Input.GetKeyDown(walletPlusKey) ? Mathf.Max(1, walletEditStep) : -Mathf.Max(1, walletEditStep));
+            }
+
+            if (Input.GetKeyDown(resetDebugProgressKey))
+            {
+                ResetDebugProgress();
+            }
         }
 
         public void OnStartRunPressed()
