@@ -796,7 +796,7 @@ namespace UnityEngine
                 return copy;
             }
 
-            if (type.Assembly != typeof(Object).Assembly && IsSerializable(type))
+            if ((type.Assembly != typeof(Object).Assembly || type.IsDefined(typeof(SerializableAttribute), false)) && IsSerializable(type))
             {
                 object copy = type.IsValueType ? value : Activator.CreateInstance(type, true);
                 CopyFields(value, copy, map);

@@ -25,7 +25,7 @@ namespace Game.Tests
             Assert.Contains("'Event_loop0_trg_after_title'", fresh.Output);
 
             HostRun looped = new HostRun().Seed("{" + SameBuild + ",\"game.loop_count\":1}").Run("Title", "click 開始", "wait 2");
-            Assert.Contains("'MetaHub'", looped.Output);
+            Assert.Contains("[scene] MetaHub", looped.Output);
             Assert.DoesNotContain("Event_loop0", looped.Output);
         }
 
