@@ -73,6 +73,14 @@ namespace Example
                 case "screen":
                     PrintScreen(Console.Out);
                     break;
+                case "view":
+                    PrintView(Console.Out);
+                    break;
+                case "resolution":
+                    int[] size = argument.Split(' ').Select(int.Parse).ToArray();
+                    Screen.SetResolution(size[0], size[1], false);
+                    EngineLoop.Frame();
+                    break;
                 default:
                     Console.WriteLine("[host] unknown command: " + line);
                     break;
@@ -106,6 +114,29 @@ namespace Example
                 {
                     output.WriteLine(text);
                 }
+            }
+
+            output.WriteLine("--- end ---");
+        }
+
+        // What the cameras would render: the screen size, each enabled camera's viewport rect and depth, and the
+        // visible sprites (name, world position, alpha; same-named ones counted).
+        public static void PrintView(TextWriter output)
+        {
+            output.WriteLine($"--- view: {UnityEngine.SceneManagement.SceneManager.GetActiveScene().name} {Screen.width}x{Screen.height} ---");
+            foreach (Camera camera in Camera.allCameras)
+            {
+                Rect r = camera.rect;
+                output.WriteLine($"camera {camera.name} rect ({r.x:0.000}, {r.y:0.000}, {r.width:0.000}, {r.height:0.000}) depth {camera.depth}");
+            }
+
+            SpriteRenderer[] sprites = UnityEngine.Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None);
+            foreach (IGrouping<string, SpriteRenderer> group in sprites.Where(s => s.enabled && s.sprite != null).GroupBy(s => s.name))
+            {
+                Vector3 p = group.First().transform.position;
+                output.WriteLine(group.Count() > 1
+                    ? $"sprites {group.Key} x{group.Count()}"
+                    : $"sprite {group.Key} at ({p.x:0.000}, {p.y:0.000}) alpha {group.First().color.a:0.000}");
             }
 
             output.WriteLine("--- end ---");

@@ -1,0 +1,82 @@
+using System.Globalization;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Game.Tests
+{
+    public sealed class MiscTests
+    {
+        private const string TitleCue = "cue 'A1TitleAndLoopEvent'";
+
+        [Fact]
+        public void TitleLayersRevealInTurnBobAndFollowThePointerAndTheBgmComesWithTheActors()
+        {
+            HostRun run = new HostRun().Run("Title", "mouse 960 540", "wait 30", "view", "wait 45", "view", "wait 10", "view",
+                "wait 150", "view", "mouse 1920 540", "wait 30", "view", "mouse 0 540", "wait 30", "view");
+            string[] views = Regex.Split(run.Output, "> view");
+
+            Assert.InRange(Alpha(views[1], "Background"), 0.1f, 0.9f);
+            Assert.Equal(0f, Alpha(views[1], "Boss"));
+            Assert.DoesNotContain(TitleCue, views[1]);
+            Assert.Contains(TitleCue, views[2]);
+            Assert.True(Alpha(views[3], "Boss") > 0f && Alpha(views[3], "Enemy") == 0f);
+            Assert.Equal(1f, Alpha(views[4], "Danmaku"));
+            Assert.NotEqual(Position(views[1], "Danmaku", 2), Position(views[4], "Danmaku", 2));
+            Assert.True(Position(views[5], "Danmaku", 1) > 0.3f && Position(views[6], "Danmaku", 1) < -0.3f);
+            Assert.True(Position(views[5], "Background", 1) < Position(views[5], "Danmaku", 1));
+        }
+
+        [Fact]
+        public void ResultWithNothingPendingGoesToMetaHub()
+        {
+            HostRun run = new HostRun().Run("Result", "wait 2");
+
+            Assert.Contains("[scene] Result", run.Output);
+            Assert.Matches(@"\[scene\] MetaHub|scene 'MetaHub'", run.Output);
+        }
+
+        [Fact]
+        public void DanmakuPreviewShowsTheBossAndItsPhaseBullets()
+        {
+            HostRun run = new HostRun().Run("DanmakuPreview", "wait 120", "view");
+            string view = run.Output.Substring(run.Output.LastIndexOf("--- view:"));
+
+            Assert.Contains("sprite Enemy(Clone) at (0.000, 3.800) alpha 1.000", view);
+            Assert.Matches(@"sprites EnemyBullet\(Clone\) x\d+", view);
+            Assert.DoesNotContain("[Warning] DanmakuPreviewRunner", run.Output);
+        }
+
+        // J22 and J23 live on the Game scene (another branch): unskip once it calls Scenes.AddScreenshotCapture()
+        // and Scenes.AddWindowAspect(camera).
+        [Fact(Skip = "needs the Game scene")]
+        public void F12SavesAScreenshotAndOneCaptureIsKeptAcrossScenes()
+        {
+            HostRun run = new HostRun().Run("Game", "wait 2", "press F12", "load Game", "wait 2", "down LeftShift", "press F12");
+
+            string[] files = Directory.GetFiles(Path.Combine(run.DataDir, "Screenshots", "Gameplay"), "MiniLoopShootingForge_*.png");
+            Assert.Equal(2, files.Length);
+            Assert.Equal(2, Regex.Matches(run.Output, "GameplayScreenshotCapture: saved ").Count);
+        }
+
+        [Fact(Skip = "needs the Game scene")]
+        public void TheGameCameraLetterboxesTo16By9AndTheWindowKeepsItsMinimumSize()
+        {
+            HostRun run = new HostRun().Run("Game", "resolution 800 400", "view", "resolution 1920 1200", "view", "resolution 2560 1080", "view");
+            string[] views = Regex.Split(run.Output, "> view");
+
+            Assert.Contains("960x540", views[1]);
+            Assert.Contains("camera Main Camera rect (0.000, 0.050, 1.000, 0.900)", views[2]);
+            Assert.Contains("camera Main Camera rect (0.125, 0.000, 0.750, 1.000)", views[3]);
+            Assert.Contains("camera LetterboxBackfillCamera", views[3]);
+        }
+
+        private static Match Sprite(string view, string name) => Regex.Match(view, $@"sprite {name} at \(([-\d.]+), ([-\d.]+)\) alpha ([\d.]+)");
+
+        private static float Alpha(string view, string name) => Value(Sprite(view, name), 3);
+
+        private static float Position(string view, string name, int axis) => Value(Sprite(view, name), axis);
+
+        private static float Value(Match match, int group) => float.Parse(match.Groups[group].Value, CultureInfo.InvariantCulture);
+    }
+}
