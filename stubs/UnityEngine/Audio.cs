@@ -54,7 +54,6 @@ namespace UnityEngine
         private float oneShotRemaining;
 
         public bool playOnAwake { get; set; } = true;
-        public bool mute { get; set; }
         public float volume { get => volumeValue; set => volumeValue = Mathf.Clamp01(value); }
         public float spatialBlend { get => spatialBlendValue; set => spatialBlendValue = Mathf.Clamp01(value); }
         public bool isPlaying => isActiveAndEnabled && !paused && (MainPlaying || Time.unscaledTime < oneShotEnd);
@@ -177,26 +176,6 @@ namespace UnityEngine
             oneShotEnd = float.NegativeInfinity;
             oneShotRemaining = 0f;
         }
-
-        public void Pause()
-        {
-            Settle();
-            if (paused)
-            {
-                return;
-            }
-
-            if (playing)
-            {
-                startPosition = Position;
-            }
-
-            oneShotRemaining = Mathf.Max(0f, oneShotEnd - Time.unscaledTime);
-            oneShotEnd = float.NegativeInfinity;
-            paused = playing || oneShotRemaining > 0f;
-        }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {

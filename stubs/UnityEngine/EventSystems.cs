@@ -36,17 +36,16 @@ namespace UnityEngine.EventSystems
     public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
     public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerExitHandler : IEventSystemHandler { }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+    public interface IPointerDownHandler : IEventSystemHandler { }
+    public interface IPointerUpHandler : IEventSystemHandler { }
 
     public abstract class AbstractEventData
     {
         protected bool m_Used;
 
         public virtual bool used => m_Used;
-        public virtual void Use() => m_Used = true;
         public virtual void Reset() => m_Used = false;
     }
 
@@ -97,10 +96,6 @@ namespace UnityEngine.EventSystems
         public static Action<ISubmitHandler, BaseEventData> submitHandler { get; } = (h, d) => h.OnSubmit(d);
         public static Action<ICancelHandler, BaseEventData> cancelHandler { get; } = (h, d) => h.OnCancel(d);
         public static Action<IMoveHandler, BaseEventData> moveHandler { get; } = (h, d) => h.OnMove((AxisEventData)d);
-        public static Action<IPointerEnterHandler, BaseEventData> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter((PointerEventData)d);
-        public static Action<IPointerExitHandler, BaseEventData> pointerExitHandler { get; } = (h, d) => h.OnPointerExit((PointerEventData)d);
-        public static Action<IPointerDownHandler, BaseEventData> pointerDownHandler { get; } = (h, d) => h.OnPointerDown((PointerEventData)d);
-        public static Action<IPointerUpHandler, BaseEventData> pointerUpHandler { get; } = (h, d) => h.OnPointerUp((PointerEventData)d);
         public static Action<IPointerClickHandler, BaseEventData> pointerClickHandler { get; } = (h, d) => h.OnPointerClick((PointerEventData)d);
 
         public static bool Execute<T>(GameObject target, BaseEventData eventData, Action<T, BaseEventData> functor) where T : IEventSystemHandler
@@ -175,7 +170,6 @@ namespace UnityEngine.EventSystems
         public GameObject currentSelectedGameObject => m_CurrentSelected;
         public GameObject firstSelectedGameObject { get; set; }
         public bool sendNavigationEvents { get; set; } = true;
-        internal bool alreadySelecting => m_SelectionGuard;
 
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
 
@@ -364,9 +358,6 @@ namespace UnityEngine.EventSystems
         }
 
         public virtual void OnPointerEnter(PointerEventData eventData) => Execute(EventTriggerType.PointerEnter, eventData);
-        public virtual void OnPointerExit(PointerEventData eventData) => Execute(EventTriggerType.PointerExit, eventData);
-        public virtual void OnPointerDown(PointerEventData eventData) => Execute(EventTriggerType.PointerDown, eventData);
-        public virtual void OnPointerUp(PointerEventData eventData) => Execute(EventTriggerType.PointerUp, eventData);
         public virtual void OnPointerClick(PointerEventData eventData) => Execute(EventTriggerType.PointerClick, eventData);
         public virtual void OnSelect(BaseEventData eventData) => Execute(EventTriggerType.Select, eventData);
         public virtual void OnDeselect(BaseEventData eventData) => Execute(EventTriggerType.Deselect, eventData);

@@ -13,7 +13,6 @@ namespace UnityEngine
     public class Font : Object
     {
         public Font() { }
-        public Font(string name) { this.name = name; }
     }
 
     public class GUIContent
@@ -86,10 +85,8 @@ namespace UnityEngine
 
     public class GUISkin : Object
     {
-        public Font font { get; set; }
         public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true, normal = new GUIStyleState { textColor = Color.white } };
         public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter, normal = new GUIStyleState { textColor = Color.white }, padding = new RectOffset(6, 6, 3, 3) };
-        public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter, normal = new GUIStyleState { textColor = Color.white } };
     }
 
     public class Event
@@ -115,10 +112,7 @@ namespace UnityEngine
 
         public static IReadOnlyList<string> DrawnText => Drawn;
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
-        public static int depth { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static GUISkin skin { get; set; } = new GUISkin();
 
@@ -148,10 +142,7 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) => Record(text);
         public static void Label(Rect position, string text, GUIStyle style) => Record(text);
-        public static void Label(Rect position, GUIContent content) => Record(content?.text);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record(content?.text);
         public static void Box(Rect position, string text) => Record(text);
-        public static void Box(Rect position, string text, GUIStyle style) => Record(text);
         public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
         public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
 
@@ -169,9 +160,7 @@ namespace UnityEngine
         }
 
         public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
 
         public static void BeginGroup(Rect position)

@@ -1,7 +1,5 @@
 // Stand-in for the Unity engine API: the Input System's gamepad types exist, but no device is ever connected, so
 // Gamepad.current is null, Gamepad.all is empty and controls read their default values.
-using System.Collections;
-using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.Utilities;
 
@@ -70,7 +68,7 @@ namespace UnityEngine.InputSystem.Controls
 
 namespace UnityEngine.InputSystem.Utilities
 {
-    public struct ReadOnlyArray<TValue> : IReadOnlyList<TValue>
+    public struct ReadOnlyArray<TValue>
     {
         private readonly TValue[] m_Array;
 
@@ -81,15 +79,5 @@ namespace UnityEngine.InputSystem.Utilities
 
         public int Count => m_Array?.Length ?? 0;
         public TValue this[int index] => m_Array != null ? m_Array[index] : throw new System.ArgumentOutOfRangeException(nameof(index));
-
-        public IEnumerator<TValue> GetEnumerator()
-        {
-            for (int i = 0; i < Count; i++)
-            {
-                yield return m_Array[i];
-            }
-        }
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -40,7 +40,6 @@ namespace UnityEngine
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
         public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public Bounds bounds => WorldBounds();
 
         public Material sharedMaterial
         {
@@ -66,21 +65,6 @@ namespace UnityEngine
                 instancedMaterial = value;
             }
         }
-
-        internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
-
-        internal static Bounds ToWorld(Transform t, Bounds local)
-        {
-            Vector3 min = local.min;
-            Vector3 max = local.max;
-            var world = new Bounds(t.TransformPoint(min), Vector3.zero);
-            for (int i = 1; i < 8; i++)
-            {
-                world.Encapsulate(t.TransformPoint(new Vector3((i & 1) != 0 ? max.x : min.x, (i & 2) != 0 ? max.y : min.y, (i & 4) != 0 ? max.z : min.z)));
-            }
-
-            return world;
-        }
     }
 
     public class SpriteRenderer : Renderer
@@ -88,8 +72,6 @@ namespace UnityEngine
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
         public SpriteMaskInteraction maskInteraction { get; set; }
-
-        internal override Bounds WorldBounds() => sprite != null ? ToWorld(transform, sprite.bounds) : base.WorldBounds();
     }
 
     public class SpriteMask : Renderer
@@ -100,17 +82,10 @@ namespace UnityEngine
         public int frontSortingOrder { get; set; }
         public int backSortingLayerID { get; set; }
         public int backSortingOrder { get; set; }
-
-        internal override Bounds WorldBounds() => sprite != null ? ToWorld(transform, sprite.bounds) : base.WorldBounds();
     }
 
     public class MeshRenderer : Renderer
     {
-        internal override Bounds WorldBounds()
-        {
-            MeshFilter filter = GetComponent<MeshFilter>();
-            return filter != null && filter.sharedMesh != null ? ToWorld(transform, filter.sharedMesh.bounds) : base.WorldBounds();
-        }
     }
 
     public class LineRenderer : Renderer
@@ -146,44 +121,9 @@ namespace UnityEngine
             positions[index] = position;
         }
 
-        public Vector3 GetPosition(int index)
-        {
-            if (index < 0 || index >= positions.Length)
-            {
-                Debug.LogError("LineRenderer.GetPosition index out of bounds!");
-                return Vector3.zero;
-            }
-
-            return positions[index];
-        }
-
         public void SetPositions(Vector3[] positions)
         {
             Array.Copy(positions, this.positions, Mathf.Min(positions.Length, this.positions.Length));
-        }
-
-        internal override Bounds WorldBounds()
-        {
-            if (positions.Length == 0)
-            {
-                return base.WorldBounds();
-            }
-
-            Bounds result = default;
-            for (int i = 0; i < positions.Length; i++)
-            {
-                Vector3 point = useWorldSpace ? positions[i] : transform.TransformPoint(positions[i]);
-                if (i == 0)
-                {
-                    result = new Bounds(point, Vector3.zero);
-                }
-                else
-                {
-                    result.Encapsulate(point);
-                }
-            }
-
-            return result;
         }
     }
 
@@ -248,7 +188,6 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private static Texture2D white;
-        private static Texture2D black;
         private TextureFormat format;
         private Color[] pixels;
         private bool readable = true;
@@ -266,11 +205,8 @@ namespace UnityEngine
         }
 
         public static Texture2D whiteTexture => white != null ? white : white = Filled("UnityWhite", Color.white);
-        public static Texture2D blackTexture => black != null ? black : black = Filled("UnityBlack", new Color(0f, 0f, 0f, 0f));
 
         public void SetPixel(int x, int y, Color color) => Pixels()[Index(x, y)] = Stored(color);
-        public Color GetPixel(int x, int y) => Pixels()[Index(x, y)];
-        public Color[] GetPixels() => (Color[])Pixels().Clone();
 
         public void SetPixels(Color[] colors)
         {
@@ -737,34 +673,11 @@ namespace UnityEngine
 
             bounds = result;
         }
-
-        internal Mesh Copy() => new Mesh { name = name + " Instance", vertexArray = vertexArray, uvArray = uvArray, triangleArray = triangleArray, bounds = bounds };
     }
 
     public class MeshFilter : Component
     {
-        private Mesh instancedMesh;
-
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get
-            {
-                if (instancedMesh == null || !ReferenceEquals(instancedMesh, sharedMesh))
-                {
-                    instancedMesh = sharedMesh != null ? sharedMesh.Copy() : new Mesh();
-                    sharedMesh = instancedMesh;
-                }
-
-                return instancedMesh;
-            }
-            set
-            {
-                sharedMesh = value;
-                instancedMesh = value;
-            }
-        }
     }
 
     public class Camera : Behaviour
@@ -811,9 +724,6 @@ namespace UnityEngine
             }
         }
 
-        public int pixelWidth => Mathf.RoundToInt(pixelRect.width);
-        public int pixelHeight => Mathf.RoundToInt(pixelRect.height);
-
         public static Camera main
         {
             get
@@ -831,7 +741,6 @@ namespace UnityEngine
         }
 
         public static Camera[] allCameras => Array.FindAll(FindObjectsByType<Camera>(FindObjectsSortMode.None), c => c.isActiveAndEnabled);
-        public static int allCamerasCount => allCameras.Length;
 
         public Vector3 ViewportToWorldPoint(Vector3 position)
         {
@@ -852,12 +761,6 @@ namespace UnityEngine
             Vector3 viewport = WorldToViewportPoint(position);
             Rect pixels = pixelRect;
             return new Vector3(pixels.x + viewport.x * pixels.width, pixels.y + viewport.y * pixels.height, viewport.z);
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            Rect pixels = pixelRect;
-            return ViewportToWorldPoint(new Vector3((position.x - pixels.x) / pixels.width, (position.y - pixels.y) / pixels.height, position.z));
         }
 
         private float HalfHeightAt(float distance) => orthographic ? orthographicSize : distance * Mathf.Tan(DefaultFieldOfView * 0.5f * Mathf.Deg2Rad);

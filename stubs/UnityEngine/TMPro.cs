@@ -14,8 +14,6 @@ namespace TMPro
 
         public void SetText(string sourceText) => text = sourceText;
         public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0);
-        public void SetText(string sourceText, float arg0, float arg1) => text = Format(sourceText, arg0, arg1);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2) => text = Format(sourceText, arg0, arg1, arg2);
 
         private static string Format(string sourceText, params float[] args)
         {

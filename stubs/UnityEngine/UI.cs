@@ -16,8 +16,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public Camera worldCamera { get; set; }
     }
 }
 
@@ -27,7 +25,6 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public virtual bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     public abstract class MaskableGraphic : Graphic { }
@@ -39,15 +36,12 @@ namespace UnityEngine.UI
         public Font font { get; set; }
         public virtual string text { get => m_Text; set => m_Text = value ?? string.Empty; }
         public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; } = FontStyle.Normal;
         public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
         public HorizontalWrapMode horizontalOverflow { get; set; } = HorizontalWrapMode.Wrap;
         public VerticalWrapMode verticalOverflow { get; set; } = VerticalWrapMode.Truncate;
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
-        public float lineSpacing { get; set; } = 1f;
-        public bool supportRichText { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
@@ -194,17 +188,6 @@ namespace UnityEngine.UI
             return a.Count.CompareTo(b.Count);
         }
 
-        public virtual void Select()
-        {
-            EventSystem system = EventSystem.current;
-            if (system == null || system.alreadySelecting)
-            {
-                return;
-            }
-
-            system.SetSelectedGameObject(gameObject);
-        }
-
         public virtual void OnMove(AxisEventData eventData)
         {
             Selectable target = eventData.moveDir switch
@@ -221,17 +204,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual void OnPointerDown(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left && interactable && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
-            {
-                EventSystem.current.SetSelectedGameObject(gameObject);
-            }
-        }
-
-        public virtual void OnPointerUp(PointerEventData eventData) { }
         public virtual void OnPointerEnter(PointerEventData eventData) { }
-        public virtual void OnPointerExit(PointerEventData eventData) { }
         public virtual void OnSelect(BaseEventData eventData) { }
         public virtual void OnDeselect(BaseEventData eventData) { }
     }
@@ -359,13 +332,8 @@ namespace UnityEngine.UI
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
 
-        private float m_Value;
-        private float m_Size = 0.2f;
-
         public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
-        public float value { get => m_Value; set => m_Value = Mathf.Clamp01(value); }
-        public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
     }
 
     public class Dropdown : Selectable
@@ -406,8 +374,6 @@ namespace UnityEngine.UI
 
     public abstract class LayoutGroup : UIBehaviour
     {
-        public RectOffset padding { get; set; } = new RectOffset();
-        public TextAnchor childAlignment { get; set; } = TextAnchor.UpperLeft;
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -421,23 +387,16 @@ namespace UnityEngine.UI
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-
     public class LayoutElement : UIBehaviour
     {
-        public float minWidth { get; set; } = -1f;
         public float minHeight { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
     }
 
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
 
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 

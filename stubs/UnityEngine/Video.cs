@@ -37,7 +37,6 @@ namespace UnityEngine.Video
         public bool playOnAwake { get; set; } = true;
         public bool skipOnDrop { get; set; } = true;
         public bool waitForFirstFrame { get; set; } = true;
-        public bool isPlaying => isActiveAndEnabled && playing && !paused && clipValue != null && (isLooping || Position < clipValue.length);
 
         public VideoClip clip
         {
