@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Game.Data;
@@ -42,6 +43,7 @@ namespace Game.Controllers
         [SerializeField] private string metaHubSceneName = "MetaHub";
         [SerializeField] private string gameSceneName = "Game";
         [SerializeField] private string resultSceneName = "Result";
+        [SerializeField] private string defeatEventSelectionSceneName = "DefeatEventSelection";
 
         [Header("Runtime Progress")]
         [SerializeField, Min(0)] private int loopCount;
@@ -237,6 +239,7 @@ namespace Game.Controllers
 
             bool found = false;
             int bestPriority = int.MinValue;
+            var choices = new List<DefeatEventSelectionRuntimeState.Choice>();
 
             for (int i = 0; i < sceneRoutes.Length; i++)
             {
@@ -246,12 +249,31 @@ namespace Game.Controllers
                     continue;
                 }
 
+                if (route.randomPoolCandidate)
+                {
+                    choices.Add(new DefeatEventSelectionRuntimeState.Choice
+                    {
+                        RouteId = route.routeId,
+                        SceneName = route.sceneName,
+                        DisplayName = route.selectionDisplayName,
+                        ConditionLabel = route.selectionConditionLabel,
+                        EventSummary = route.selectionSummary,
+                        PreviewSprite = route.selectionPreviewSprite
+                    });
+                }
+
                 if (!found || IsBetterAfterResultRoute(route, resolved, in snapshot, bestPriority))
                 {
                     resolved = route;
                     bestPriority = route.priority;
                     found = true;
                 }
+            }
+
+            if (choices.Count > 1)
+            {
+                DefeatEventSelectionRuntimeState.SetPending(choices.ToArray(), defaultAfterResultScene);
+                sceneLoaded = TryLoadSceneByName(defeatEventSelectionSceneName);
             }
 
             if (found)
