@@ -22,7 +22,7 @@ namespace Game.Tests
         {
             HostRun fresh = new HostRun().Run("Title", "screen", "press Return", "wait 2");
             Assert.Contains("[開始]", fresh.Output);
-            Assert.Contains("'Event_loop0_trg_after_title'", fresh.Output);
+            Assert.Contains("Event_loop0_trg_after_title", fresh.Output);
 
             HostRun looped = new HostRun().Seed("{" + SameBuild + ",\"game.loop_count\":1}").Run("Title", "click 開始", "wait 2");
             Assert.Contains("'MetaHub'", looped.Output);

@@ -1,0 +1,169 @@
+using System;
+using System.IO;
+using System.Linq;
+using Example;
+using Game.Controllers;
+using Game.Systems;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Game.Tests
+{
+    public sealed class EventTests
+    {
+        private const string SameBuild = "\"game.player_build_progress_reset_guid\":\"headless-build-0001\"";
+
+        // The scene load asked for: made, or refused while that scene is not yet in the host's build.
+        internal static bool Requested(string output, string scene) =>
+            output.Contains("[scene] " + scene + "\n") || output.Contains("scene '" + scene + "' is not in Build Settings");
+
+        [Fact]
+        public void AnEventShowsItsLinesTakesAChoiceTogglesItsPartsAndRoutesOn()
+        {
+            HostRun keys = new HostRun().Run("Event_loop0_trg_after_title", "wait 1", "screen", "press Z", "wait 1", "screen",
+                "press DownArrow", "press Return", "wait 1", "screen", "press Space");
+            Assert.Contains("Day one. The forge wakes, and the loop begins.", keys.Output);
+            Assert.Contains("Narrator [Center]", keys.Output);
+            Assert.Contains("[Walk on quietly]", keys.Output);
+            Assert.Contains("The gate opens. The fight lies ahead.", keys.LastScreen);
+            Assert.DoesNotContain("Steel first", keys.Output);
+            Assert.True(Requested(keys.Output, "Game"));
+            Assert.Equal("seq_loop0_intro", keys.Pref("game.event_archive.viewed_ids"));
+
+            HostRun clicks = new HostRun().Run("Event_loop0_trg_after_title", "mouse 960 540", "press Mouse0", "press Return", "wait 1", "screen",
+                "click Info ON", "click Talk ON", "wait 1", "screen", "press Tab");
+            Assert.Contains("Swordswoman [Left]\nSteel first, questions later.", clicks.Output);
+            Assert.Contains("[Info OFF]\n[Talk OFF]\n[Skip Event]\n--- end ---", clicks.LastScreen);
+            Assert.True(Requested(clicks.Output, "Game"));
+        }
+
+        [Fact]
+        public void ANewSavePlaysTheOpeningOnceThenGoesToGame()
+        {
+            var run = new HostRun();
+            run.Run("Title", "press Return", "wait 1", "screen", "press Return", "press Return", "press Return", "press Return", "wait 1");
+            Assert.Contains("[scene] Event_loop0_trg_after_title", run.Output);
+            Assert.Contains("Day one. The forge wakes", run.LastScreen);
+            Assert.True(Requested(run.Output, "Game"));
+
+            run.Run("Title", "press Return", "wait 1");
+            Assert.True(Requested(run.Output, "MetaHub"));
+            Assert.DoesNotContain("Event_loop0", run.Output);
+        }
+
+        [Fact]
+        public void RecollectionListsTheEventsAndPlaysOnlyUnlockedOnesBackToTitle()
+        {
+            HostRun run = new HostRun().Seed("{" + SameBuild + ",\"game.settings.language\":1,\"game.event_archive.viewed_ids\":\"seq_loop0_intro\"}")
+                .Run("Title", "press R", "wait 1", "screen", "press DownArrow", "press Return", "wait 2", "press UpArrow", "press Return", "wait 1", "screen", "press Tab", "wait 1");
+
+            Assert.Contains("> 1. Opening [Unlocked]", run.Output);
+            Assert.Contains("2. Stage Clear [Locked]", run.Output);
+            Assert.Contains("5. Defeat (60%) [Locked]", run.Output);
+            Assert.Contains("--- screen: Event ---", run.Output);
+            Assert.Contains("Day one. The forge wakes", run.LastScreen);
+            Assert.Equal(new[] { "Title", "Event", "Title" }, run.Output.Split('\n').Where(l => l.StartsWith("[scene] ")).Select(l => l.Substring(8)));
+        }
+
+        [Fact]
+        public void ASceneWithNothingHandedOverGoesToMetaHub()
+        {
+            Assert.True(Requested(new HostRun().Run("Event", "wait 1").Output, "MetaHub"));
+            Assert.True(Requested(new HostRun().Run("DefeatEventSelection", "wait 1").Output, "MetaHub"));
+        }
+    }
+
+    // After a run: RunFlowController.ResolveAndLoadAfterResult, called as a run's end calls it, on the host's scenes.
+    [Collection("engine")]
+    public sealed class AfterResultEventTests
+    {
+        private static StringWriter output;
+
+        private static RunFlowController Flow() => UnityEngine.Object.FindFirstObjectByType<RunFlowController>();
+
+        private static string Scene => SceneManager.GetActiveScene().name;
+
+        private static string Screen => string.Join("\n", GUI.DrawnText);
+
+        private static void StartAtTitle()
+        {
+            EngineCollection.FreshPrefs();
+            EventArchiveSystem.ResetForDebug();
+            DefeatEventSelectionRuntimeState.Clear();
+            output = new StringWriter();
+            Console.SetOut(output);
+            Scenes.RegisterAll();
+            EngineLoop.Start(typeof(RunFlowController).Assembly, "Title");
+        }
+
+        private static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                EngineLoop.Frame();
+            }
+        }
+
+        private static void Press(KeyCode key)
+        {
+            Input.SetKey(key, true);
+            EngineLoop.Frame();
+            Input.SetKey(key, false);
+        }
+
+        [Fact]
+        public void AClearPlaysTheClearEventAndUnlocksAllAndADefeatTheGenericOne()
+        {
+            StartAtTitle();
+            Assert.True(Flow().ResolveAndLoadAfterResult(0.2f, 3, true));
+            Frames(2);
+            Assert.Equal("Event_clear_trg_after_result", Scene);
+            Assert.Contains("So this loop is yours.", Screen);
+            Assert.Equal(1, PlayerPrefs.GetInt("game.event_archive.unlock_all"));
+            Assert.Equal(1, PlayerPrefs.GetInt("game.loop_count"));
+
+            Assert.True(Flow().ResolveAndLoadAfterResult(0.1f, 1, false));
+            Frames(2);
+            Assert.Equal("Event_defeat_generic_trg_after_result", Scene);
+            Assert.Contains("Come back when your blade is sharper.", Screen);
+            Assert.Equal(2, PlayerPrefs.GetInt("game.loop_count"));
+        }
+
+        [Fact]
+        public void ADefeatAtSixtyFivePercentLetsThePlayerPickOneOfTheThreeDefeatEvents()
+        {
+            StartAtTitle();
+            Assert.True(Flow().ResolveAndLoadAfterResult(0.65f, 2, false));
+            Frames(2);
+            Assert.Equal("DefeatEventSelection", Scene);
+            Assert.Contains("[[Defeat] Generic]\n[[Defeat] 30%]\n[[Defeat] 60%]", Screen);
+
+            Press(KeyCode.DownArrow);
+            Press(KeyCode.Return);
+            Frames(1);
+            Assert.Equal("Event_defeat_30_trg_after_result", Scene);
+            Assert.Contains("You scratched me. Not bad.", Screen);
+
+            Assert.True(Flow().ResolveAndLoadAfterResult(0.65f, 2, false));
+            Frames(2);
+            Press(KeyCode.Tab);
+            Frames(1);
+            Assert.True(EventTests.Requested(output.ToString(), "MetaHub"));
+        }
+
+        [Fact]
+        public void OnlyTheEventsADefeatReachesAreOfferedAndAClearSkipsTheSelection()
+        {
+            StartAtTitle();
+            Assert.True(Flow().ResolveAndLoadAfterResult(0.3f, 1, false));
+            Frames(2);
+            Assert.Contains("[[Defeat] 30%]", Screen);
+            Assert.DoesNotContain("[[Defeat] 60%]", Screen);
+
+            Assert.True(Flow().ResolveAndLoadAfterResult(0.9f, 4, true));
+            Frames(2);
+            Assert.Equal("Event_clear_trg_after_result", Scene);
+        }
+    }
+}
