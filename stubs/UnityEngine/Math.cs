@@ -2220,7 +2220,8 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random s_Rng = new System.Random(Environment.TickCount);
+        // A fixed start seed (Unity's is arbitrary): a host script replays the same run. InitState reseeds.
+        private static System.Random s_Rng = new System.Random(1);
 
         public static void InitState(int seed)
         {

@@ -1,0 +1,86 @@
+// The Game scene, as its scene file would hold it: the GameController with its config assets and references, the
+// player, the projectile and enemy pools with their templates (inactive objects standing in for the prefabs), the HUD
+// and result canvases with their TMP texts, the run flow and the main camera.
+using Game;
+using Game.Controllers;
+using Game.Data;
+using Game.UI;
+using TMPro;
+using UnityEngine;
+
+namespace Example
+{
+    public static partial class Scenes
+    {
+        private static void RegisterGame() => EngineLoop.RegisterScene("Game", GameScene);
+
+        private static void GameScene()
+        {
+            RunFlowController flow = Flow();
+            MainCamera();
+
+            GameObject player = Root("Player", typeof(SpriteRenderer));
+            player.GetComponent<SpriteRenderer>().sprite = BlankSprite();
+            PlayerController playerController = player.AddComponent<PlayerController>();
+
+            GameObject hudCanvas = Root("HUDCanvas", typeof(RectTransform), typeof(Canvas));
+            GameObject hudRoot = Child(hudCanvas, "HUDRoot");
+            HUDController hud = hudCanvas.AddComponent<HUDController>();
+            Set(hud, "root", hudRoot);
+            foreach (string field in new[] { "fpText", "gMulText", "chainText", "bombText", "bossHpText", "phaseDebugText" })
+            {
+                Set(hud, field, Text(hudRoot, field));
+            }
+
+            GameObject resultCanvas = Root("ResultCanvas", typeof(RectTransform), typeof(Canvas));
+            GameObject resultRoot = Child(resultCanvas, "ResultRoot");
+            ResultPresenter result = resultCanvas.AddComponent<ResultPresenter>();
+            Set(result, "root", resultRoot);
+            foreach (string field in new[] { "headerText", "grazeText", "killText", "phaseText", "iaiClearText", "stageText", "carryText", "confirmedText", "walletText" })
+            {
+                Set(result, field, Text(resultRoot, field));
+            }
+
+            GameController game = Root("GameController").AddComponent<GameController>();
+            Set(game, "balanceConfig", ScriptableObject.CreateInstance<BalanceConfig>());
+            Set(game, "stageTimelineData", ScriptableObject.CreateInstance<StageTimelineData>());
+            Set(game, "bossData", ScriptableObject.CreateInstance<BossData>());
+            Set(game, "upgradeDatabase", Resources.Load<UpgradeDatabase>("Upgrades/UpgradeDatabase"));
+            Set(game, "playerController", playerController);
+            Set(game, "playerProjectilePool", Pool("PlayerProjectilePool"));
+            Set(game, "enemyProjectilePool", Pool("EnemyProjectilePool"));
+            EnemyPool enemyPool = Root("EnemyPool").AddComponent<EnemyPool>();
+            Set(enemyPool, "enemyPrefab", Template("EnemyTemplate").AddComponent<EnemyController>());
+            Set(game, "enemyPool", enemyPool);
+            Set(game, "hudController", hud);
+            Set(game, "resultPresenter", result);
+            Set(game, "runFlowController", flow);
+        }
+
+        private static ProjectilePool Pool(string name)
+        {
+            ProjectilePool pool = Root(name).AddComponent<ProjectilePool>();
+            Set(pool, "projectilePrefab", Template(name + "Template").AddComponent<PooledProjectile>());
+            return pool;
+        }
+
+        private static GameObject Template(string name)
+        {
+            GameObject template = Root(name, typeof(SpriteRenderer));
+            template.GetComponent<SpriteRenderer>().sprite = BlankSprite();
+            template.SetActive(false);
+            return template;
+        }
+
+        private static GameObject Child(GameObject parent, string name)
+        {
+            GameObject child = new GameObject(name, typeof(RectTransform));
+            child.transform.SetParent(parent.transform, false);
+            return child;
+        }
+
+        private static TextMeshProUGUI Text(GameObject parent, string name) => Child(parent, name).AddComponent<TextMeshProUGUI>();
+
+        internal static Sprite BlankSprite() => Sprite.Create(new Texture2D(16, 16), new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f), 100f);
+    }
+}
