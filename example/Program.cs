@@ -108,6 +108,7 @@ namespace Example
                 }
             }
 
+            output.WriteLine("lines drawn: " + EngineLoop.LinesDrawn.Count);
             output.WriteLine("--- end ---");
         }
     }

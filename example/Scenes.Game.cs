@@ -1,9 +1,11 @@
 // The Game scene, as its scene file would hold it: the GameController with its config assets and references, the
 // player, the projectile and enemy pools with their templates (inactive objects standing in for the prefabs), the HUD
-// and result canvases with their TMP texts, the run flow and the main camera.
+// and result canvases with their TMP texts, the run flow and the main camera; the play-area background the sync measures
+// (with its fog and the boss's picture-in-picture), the scrolled battle background.
 using Game;
 using Game.Controllers;
 using Game.Data;
+using Game.Systems;
 using Game.UI;
 using TMPro;
 using UnityEngine;
@@ -17,10 +19,11 @@ namespace Example
         private static void GameScene()
         {
             RunFlowController flow = Flow();
-            MainCamera();
+            Camera camera = MainCamera();
+            StageTimelineData stage = ScriptableObject.CreateInstance<StageTimelineData>();
 
             GameObject player = Root("Player", typeof(SpriteRenderer));
-            player.GetComponent<SpriteRenderer>().sprite = BlankSprite();
+            player.GetComponent<SpriteRenderer>().sprite = BlankSprite(16, 16);
             PlayerController playerController = player.AddComponent<PlayerController>();
 
             GameObject hudCanvas = Root("HUDCanvas", typeof(RectTransform), typeof(Canvas));
@@ -43,8 +46,8 @@ namespace Example
 
             GameController game = Root("GameController").AddComponent<GameController>();
             Set(game, "balanceConfig", ScriptableObject.CreateInstance<BalanceConfig>());
-            Set(game, "stageTimelineData", ScriptableObject.CreateInstance<StageTimelineData>());
-            Set(game, "bossData", ScriptableObject.CreateInstance<BossData>());
+            Set(game, "stageTimelineData", stage);
+            Set(game, "bossData", Resources.Load<BossData>("Bosses/BossData"));
             Set(game, "upgradeDatabase", Resources.Load<UpgradeDatabase>("Upgrades/UpgradeDatabase"));
             Set(game, "playerController", playerController);
             Set(game, "playerProjectilePool", Pool("PlayerProjectilePool"));
@@ -55,6 +58,22 @@ namespace Example
             Set(game, "hudController", hud);
             Set(game, "resultPresenter", result);
             Set(game, "runFlowController", flow);
+
+            GameObject background = Root("PlayAreaBackground", typeof(SpriteRenderer));
+            background.GetComponent<SpriteRenderer>().sprite = BlankSprite(64, 94, 10f);
+            PlayAreaBackgroundSync sync = background.AddComponent<PlayAreaBackgroundSync>();
+            Set(sync, "stageTimelineData", stage);
+            Set(sync, "targetCamera", camera);
+            GameObject pip = Root("PipBoss", typeof(SpriteRenderer));
+            pip.GetComponent<SpriteRenderer>().sprite = BlankSprite(16, 16);
+            Set(sync, "pipBossRenderer", pip.GetComponent<SpriteRenderer>());
+            new GameObject("PlayAreaAtmosphere", typeof(PlayAreaAtmosphereController)).transform.SetParent(background.transform, false);
+
+            GameObject battleBackground = Root("BattleBackground", typeof(SpriteRenderer));
+            battleBackground.GetComponent<SpriteRenderer>().sprite = BlankSprite(64, 128, 10f);
+            PlayAreaBackgroundScroller scroller = battleBackground.AddComponent<PlayAreaBackgroundScroller>();
+            Set(scroller, "stageTimelineData", stage);
+            Set(scroller, "targetCamera", camera);
         }
 
         private static ProjectilePool Pool(string name)
@@ -67,7 +86,7 @@ namespace Example
         private static GameObject Template(string name)
         {
             GameObject template = Root(name, typeof(SpriteRenderer));
-            template.GetComponent<SpriteRenderer>().sprite = BlankSprite();
+            template.GetComponent<SpriteRenderer>().sprite = BlankSprite(16, 16);
             template.SetActive(false);
             return template;
         }
@@ -81,6 +100,6 @@ namespace Example
 
         private static TextMeshProUGUI Text(GameObject parent, string name) => Child(parent, name).AddComponent<TextMeshProUGUI>();
 
-        internal static Sprite BlankSprite() => Sprite.Create(new Texture2D(16, 16), new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f), 100f);
+        internal static Sprite BlankSprite(int width, int height, float pixelsPerUnit = 100f) => Sprite.Create(new Texture2D(width, height), new Rect(0f, 0f, width, height), new Vector2(0.5f, 0.5f), pixelsPerUnit);
     }
 }

@@ -13,7 +13,8 @@ namespace Game.Tests
     // fires one aimed bullet every 1.2 s), then the rules the fight rests on.
     public sealed class GameTests
     {
-        private const string Build = "\"game.player_build_progress_reset_guid\":\"headless-build-0001\"";
+        // This build's progress, with the Game scene's combat event (J18) already seen.
+        private const string Build = "\"game.player_build_progress_reset_guid\":\"headless-build-0001\",\"game.combat_event.viewed_ids\":\"combat_boss_hp_90\"";
 
         // Up to (0.28, 2.18) under the boss, bombing at frame 60, 148 and 237 while the iai charges and releases
         // (76 frames held) five times: the boss dies before the bombs' cover runs out.
@@ -27,18 +28,18 @@ namespace Game.Tests
 
         internal static HostRun Game(string prefs, params string[] script) => new HostRun().Seed("{" + Build + prefs + "}").Run("Game", script);
 
-        internal static string[] Screens(HostRun run) => run.Output.Split("--- screen:").Skip(1).ToArray();
+        internal static string[] Screens(HostRun run) => run.Output.Split("--- screen:").Skip(1).Select(s => s.Substring(0, s.IndexOf("--- end ---", StringComparison.Ordinal))).ToArray();
 
         private static int BossPercent(string screen) => int.Parse(Regex.Match(screen, @"ボス (\d+)%").Groups[1].Value);
 
         [Fact]
         public void J14_MovingFocusingShootingAndBombingShowOnTheHudAndAHitEndsTheRun()
         {
-            // Left into the wall (x -3.7), focused right for 37 frames (x -1.73: still off the boss), then 17 frames
-            // unfocused (x -0.03: under it again).
+            // Left into the wall (x -3.2, the synced play area's edge), focused right for 37 frames (x -1.23: still off
+            // the boss), then 12 frames unfocused (x -0.03: under it again).
             HostRun run = Game("", "wait 1", "screen", "down Space", "down A", "wait 60", "up A", "wait 30", "screen",
                 "down LeftShift", "down D", "wait 37", "up D", "up LeftShift", "wait 40", "screen",
-                "down D", "wait 17", "up D", "wait 40", "screen", "press Z", "screen", "wait 300", "screen");
+                "down D", "wait 12", "up D", "wait 40", "screen", "press Z", "screen", "wait 300", "screen");
             string[] screens = Screens(run);
 
             Assert.Contains("ボム 3", screens[0]);

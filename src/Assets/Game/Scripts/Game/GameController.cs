@@ -1692,6 +1692,10 @@ namespace Game
 
         private void DrawHitboxDebug()
         {
+            DebugHitboxDrawer.DrawCircle(playerController.Position, balanceConfig.PlayerHitboxRadius, Color.green);
+            enemyPool.ActiveEnemies.ForEach(enemy => enemy.DebugDrawHitboxes());
+            enemyProjectilePool.ActiveItems.ForEach(projectile => projectile.DebugDrawHitbox(Color.magenta));
+            playerProjectilePool.ActiveItems.ForEach(projectile => projectile.DebugDrawHitbox(Color.cyan));
         }
 
         private void TickResultFlowInput()
