@@ -30,7 +30,7 @@ namespace Game.Tests
 
         internal static string[] Screens(HostRun run) => run.Output.Split("--- screen:").Skip(1).Select(s => s.Substring(0, s.IndexOf("--- end ---", StringComparison.Ordinal))).ToArray();
 
-        private static int BossPercent(string screen) => int.Parse(Regex.Match(screen, @"ボス (\d+)%").Groups[1].Value);
+        internal static int BossPercent(string screen) => int.Parse(Regex.Match(screen, @"ボス (\d+)%").Groups[1].Value);
 
         [Fact]
         public void J14_MovingFocusingShootingAndBombingShowOnTheHudAndAHitEndsTheRun()

@@ -40,7 +40,7 @@ namespace Game.Tests
                 "down D", "wait 32", "up D", "wait 40", "screen", "press Z", "wait 200", "screen");
             string[] screens = GameTests.Screens(run);
 
-            Assert.True(int.Parse(Regex.Match(screens[1], @"ボス (\d+)%").Groups[1].Value) < int.Parse(Regex.Match(screens[0], @"ボス (\d+)%").Groups[1].Value));
+            Assert.True(GameTests.BossPercent(screens[1]) < GameTests.BossPercent(screens[0]));
             Assert.Contains("ラン失敗", screens[2]);
             Assert.DoesNotContain("[Exception]", run.Output);
         }
