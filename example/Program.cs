@@ -116,6 +116,7 @@ namespace Example
                 }
             }
 
+            output.WriteLine("lines drawn: " + EngineLoop.LinesDrawn.Count);
             output.WriteLine("--- end ---");
         }
 

@@ -34,7 +34,7 @@ namespace Game.Tests
             HostRun clicks = new HostRun().Run("Event_loop0_trg_after_title", "mouse 960 540", "press Mouse0", "press Return", "wait 1", "screen",
                 "click Info ON", "click Talk ON", "wait 1", "screen", "press Tab");
             Assert.Contains("Swordswoman [Left]\nSteel first, questions later.", clicks.Output);
-            Assert.Contains("[Info OFF]\n[Talk OFF]\n[Skip Event]\n--- end ---", clicks.LastScreen);
+            Assert.Contains("[Info OFF]\n[Talk OFF]\n[Skip Event]\nlines drawn: 0\n--- end ---", clicks.LastScreen);
             Assert.True(Requested(clicks.Output, "Game"));
         }
 
