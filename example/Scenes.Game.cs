@@ -20,6 +20,8 @@ namespace Example
         {
             RunFlowController flow = Flow();
             Camera camera = MainCamera();
+            AddWindowAspect(camera);
+            AddScreenshotCapture();
             StageTimelineData stage = ScriptableObject.CreateInstance<StageTimelineData>();
 
             GameObject player = Root("Player", typeof(SpriteRenderer));

@@ -105,7 +105,7 @@ namespace Game.Tests
             Assert.Equal("1", run.Pref("game.loop_count"));
         }
 
-        [MetaHubBranchFact]
+        [Fact]
         public void J17_APracticeRunEndsInItsPanelWhereRRetriesAndMGoesToMetaHub()
         {
             HostRun run = new HostRun().Seed("{" + Build + ",\"game.wallet_fp\":100}").Run("MetaHub", "wait 2", "click StartPracticeButton",
@@ -120,7 +120,7 @@ namespace Game.Tests
             Assert.Equal("100", run.Pref("game.wallet_fp"));
         }
 
-        [MetaHubBranchFact]
+        [Fact]
         public void J17_BoughtUpgradesAddABombShotPowerBitsAndARevive()
         {
             string[] script = { "down Space", "wait 100", "screen", "wait 20", "screen" };
@@ -145,7 +145,7 @@ namespace Game.Tests
             Assert.Contains("ラン失敗", late.LastScreen);
         }
 
-        [MetaHubBranchFact]
+        [Fact]
         public void HitsTakeTheBitsFirstThenTheReviveWhichRestoresThemThenEndTheRun()
         {
             // Standing still, bullets land every 72 frames from frame 109: two bits, the revive, two bits again, then death.
@@ -155,7 +155,7 @@ namespace Game.Tests
             Assert.Contains("ラン失敗", Screens(run)[1]);
         }
 
-        [MetaHubBranchFact]
+        [Fact]
         public void ABossStartBelowSeveralThresholdsAdvancesThroughThoseDamagePhasesAtOnce()
         {
             HostRun run = Game(",\"game.meta.purchased_nodes\":\"meikyo\",\"game.practice.max_reached_phase\":15,\"game.meta.boss_start.meikyo_enabled\":1", "wait 1", "screen");
@@ -208,18 +208,6 @@ namespace Game.Tests
             Assert.Equal(2, chain.ChainCount);
             chain.Tick(0.1f);
             Assert.Equal(0, chain.ChainCount);
-        }
-    }
-
-    // A fact on the MetaHub branch's upgrade database and MetaHub scene: skipped while they are not in the build.
-    public sealed class MetaHubBranchFactAttribute : FactAttribute
-    {
-        public MetaHubBranchFactAttribute()
-        {
-            if (!File.Exists(Path.Combine(AppContext.BaseDirectory, "Resources", "Upgrades", "UpgradeDatabase.json")))
-            {
-                Skip = "needs the MetaHub branch (Upgrades/UpgradeDatabase and the MetaHub scene)";
-            }
         }
     }
 }

@@ -47,9 +47,7 @@ namespace Game.Tests
             Assert.DoesNotContain("[Warning] DanmakuPreviewRunner", run.Output);
         }
 
-        // J22 and J23 live on the Game scene (another branch): unskip once it calls Scenes.AddScreenshotCapture()
-        // and Scenes.AddWindowAspect(camera).
-        [Fact(Skip = "needs the Game scene")]
+        [Fact]
         public void F12SavesAScreenshotAndOneCaptureIsKeptAcrossScenes()
         {
             HostRun run = new HostRun().Run("Game", "wait 2", "press F12", "load Game", "wait 2", "down LeftShift", "press F12");
@@ -59,7 +57,7 @@ namespace Game.Tests
             Assert.Equal(2, Regex.Matches(run.Output, "GameplayScreenshotCapture: saved ").Count);
         }
 
-        [Fact(Skip = "needs the Game scene")]
+        [Fact]
         public void TheGameCameraLetterboxesTo16By9AndTheWindowKeepsItsMinimumSize()
         {
             HostRun run = new HostRun().Run("Game", "resolution 800 400", "view", "resolution 1920 1200", "view", "resolution 2560 1080", "view");

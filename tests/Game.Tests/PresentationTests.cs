@@ -45,7 +45,7 @@ namespace Game.Tests
             Assert.DoesNotContain("[Exception]", run.Output);
         }
 
-        [MetaHubBranchFact]
+        [Fact]
         public void J19_ARunStartedFromMetaHubShowsItsDayThenTheBannerFades()
         {
             HostRun run = new HostRun().Seed("{" + Build + "}").Run("MetaHub", "wait 2", "click 次のループへ", "wait 1", "screen", "wait 150", "screen");
