@@ -62,15 +62,6 @@ namespace Example
             Set(runner, "autoStart", true);
         }
 
-        // An inactive object standing in for a prefab: a sprite the pools instantiate.
-        private static GameObject Template(string name)
-        {
-            GameObject template = Root(name, typeof(SpriteRenderer));
-            template.GetComponent<SpriteRenderer>().sprite = BlankSprite();
-            template.SetActive(false);
-            return template;
-        }
-
         // The title's layered art under the main camera: revealed over time, bobbing, shifted by the pointer.
         internal static void AddTitleParallax(Camera camera)
         {
@@ -102,8 +93,6 @@ namespace Example
         {
             Set(camera.gameObject.AddComponent<GameWindowAspectController>(), "targetCamera", camera);
         }
-
-        internal static Sprite BlankSprite() => Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f), 100f);
 
         // Sets a field of a private enum type by the value's name, as the inspector's dropdown would.
         private static void SetEnum(object target, string field, string value)
