@@ -14,9 +14,7 @@ namespace Game.Tests
     {
         private const string SameBuild = "\"game.player_build_progress_reset_guid\":\"headless-build-0001\"";
 
-        // The scene load asked for: made, or refused while that scene is not yet in the host's build.
-        internal static bool Requested(string output, string scene) =>
-            output.Contains("[scene] " + scene + "\n") || output.Contains("scene '" + scene + "' is not in Build Settings");
+        internal static bool Requested(string output, string scene) => output.Contains("[scene] " + scene + "\n");
 
         [Fact]
         public void AnEventShowsItsLinesTakesAChoiceTogglesItsPartsAndRoutesOn()

@@ -32,11 +32,11 @@ namespace Game.Tests
         public void J10_StartRequestsTheGameSceneAndBackLoadsTitle()
         {
             string seed = "{" + Build + ",\"game.loop_count\":1}";
-            HostRun start = new HostRun().Seed(seed).Run("MetaHub", "wait 2", "click 次のループへ");
+            HostRun start = new HostRun().Seed(seed).Run("MetaHub", "wait 2", "click 次のループへ", "wait 2", "screen");
             HostRun back = new HostRun().Seed(seed).Run("MetaHub", "wait 2", "click BackToTitleButton");
 
-            // The Game scene is another area's: until it is built, the request ends in the entry's warning.
-            Assert.Matches(@"\[scene\] Game|Could not load Game scene\.", start.Output);
+            Assert.Contains("[scene] Game", start.Output);
+            Assert.Contains("2日目", start.LastScreen);
             Assert.Contains("[scene] Title", back.Output);
         }
 
@@ -44,10 +44,11 @@ namespace Game.Tests
         public void J11_PracticeSelectorPicksAReachedPhaseAndStartsIt()
         {
             HostRun run = new HostRun().Seed("{" + Build + ",\"game.practice.max_reached_phase\":3}")
-                .Run("MetaHub", "wait 2", "click PracticePhaseSelector", "click 3. P3", "wait 1", "screen", "click StartPracticeButton");
+                .Run("MetaHub", "wait 2", "click PracticePhaseSelector", "click 3. P3", "wait 1", "screen", "click StartPracticeButton", "wait 2", "screen");
 
-            Assert.Contains("3. P3 v", run.LastScreen);
-            Assert.Matches(@"\[scene\] Game|Could not load Game scene for Practice\.", run.Output);
+            Assert.Contains("3. P3 v", run.Output);
+            Assert.Contains("[scene] Game", run.Output);
+            Assert.Contains("フェーズ 3 (P3)", run.LastScreen);
         }
 
         [Fact]

@@ -28,12 +28,15 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ResultWithNothingPendingGoesToMetaHub()
+        public void ResultShowsTheRunsPendingResultAndRoutesOnOrGoesToMetaHubWithNothingPending()
         {
-            HostRun run = new HostRun().Run("Result", "wait 2");
+            HostRun empty = new HostRun().Run("Result", "wait 2");
+            Assert.Contains("[scene] MetaHub", empty.Output);
 
-            Assert.Contains("[scene] Result", run.Output);
-            Assert.Matches(@"\[scene\] MetaHub|scene 'MetaHub'", run.Output);
+            HostRun run = new HostRun().Seed("{\"game.player_build_progress_reset_guid\":\"headless-build-0001\",\"game.combat_event.viewed_ids\":\"combat_boss_hp_90\"}")
+                .Run("Game", "wait 1500", "load Result", "wait 2", "screen", "press Return", "wait 2");
+            Assert.Contains("確定修練値: 1   所持修練値: 0 -> 1", run.LastScreen);
+            Assert.Contains("[scene] Event_defeat_generic_trg_after_result", run.Output);
         }
 
         [Fact]
