@@ -650,7 +650,7 @@ namespace UnityEngine
                 {
                     bool copied = engineType
                         ? !field.IsInitOnly && !EngineOwnedFields.Contains(field.Name)
-                        : !field.IsInitOnly && (field.Attributes & FieldAttributes.NotSerialized) == 0 && (field.IsPublic || field.IsDefined(typeof(SerializeField))) && IsSerializable(field.FieldType);
+                        : !field.IsInitOnly && !field.IsDefined(typeof(NonSerializedAttribute)) && (field.IsPublic || field.IsDefined(typeof(SerializeField))) && IsSerializable(field.FieldType);
                     if (copied)
                     {
                         field.SetValue(target, Remap(field.GetValue(source), map));
