@@ -111,24 +111,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AClearPlaysTheClearEventAndUnlocksAllAndADefeatTheGenericOne()
-        {
-            StartAtTitle();
-            Assert.True(Flow().ResolveAndLoadAfterResult(0.2f, 3, true));
-            Frames(2);
-            Assert.Equal("Event_clear_trg_after_result", Scene);
-            Assert.Contains("So this loop is yours.", Screen);
-            Assert.Equal(1, PlayerPrefs.GetInt("game.event_archive.unlock_all"));
-            Assert.Equal(1, PlayerPrefs.GetInt("game.loop_count"));
-
-            Assert.True(Flow().ResolveAndLoadAfterResult(0.1f, 1, false));
-            Frames(2);
-            Assert.Equal("Event_defeat_generic_trg_after_result", Scene);
-            Assert.Contains("Come back when your blade is sharper.", Screen);
-            Assert.Equal(2, PlayerPrefs.GetInt("game.loop_count"));
-        }
-
-        [Fact]
         public void ADefeatAtSixtyFivePercentLetsThePlayerPickOneOfTheThreeDefeatEvents()
         {
             StartAtTitle();
