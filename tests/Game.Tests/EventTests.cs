@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using Example;
 using Game.Controllers;
@@ -65,6 +63,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ADefeatPastSixtyPercentLetsThePlayerPickOneOfTheThreeDefeatEvents()
+        {
+            // The boss is taken to a third of its HP, then the player stops and is shot down.
+            string[] script = GameTests.BossKill.Take(28).Concat(new[] { "up Space", "wait 900", "press Return", "wait 2", "screen", "press DownArrow", "press DownArrow", "press Return", "wait 2", "screen" }).ToArray();
+            HostRun pick = GameTests.Game(",\"game.combat_event.viewed_ids\":\"combat_boss_hp_90\"", script);
+            HostRun skip = GameTests.Game(",\"game.combat_event.viewed_ids\":\"combat_boss_hp_90\"", script.Take(32).Concat(new[] { "press Tab", "wait 1" }).ToArray());
+
+            Assert.Contains("[[Defeat] Generic]\n[[Defeat] 30%]\n[[Defeat] 60%]", pick.Output);
+            Assert.Contains("[scene] Event_defeat_60_trg_after_result", pick.Output);
+            Assert.Contains("That was too close.", pick.LastScreen);
+            Assert.Contains("[scene] DefeatEventSelection", skip.Output);
+            Assert.True(Requested(skip.Output, "MetaHub"));
+        }
+
+        [Fact]
         public void ASceneWithNothingHandedOverGoesToMetaHub()
         {
             Assert.True(Requested(new HostRun().Run("Event", "wait 1").Output, "MetaHub"));
@@ -76,8 +89,6 @@ namespace Game.Tests
     [Collection("engine")]
     public sealed class AfterResultEventTests
     {
-        private static StringWriter output;
-
         private static RunFlowController Flow() => UnityEngine.Object.FindFirstObjectByType<RunFlowController>();
 
         private static string Scene => SceneManager.GetActiveScene().name;
@@ -89,8 +100,6 @@ namespace Game.Tests
             EngineCollection.FreshPrefs();
             EventArchiveSystem.ResetForDebug();
             DefeatEventSelectionRuntimeState.Clear();
-            output = new StringWriter();
-            Console.SetOut(output);
             Scenes.RegisterAll();
             EngineLoop.Start(typeof(RunFlowController).Assembly, "Title");
         }
@@ -101,35 +110,6 @@ namespace Game.Tests
             {
                 EngineLoop.Frame();
             }
-        }
-
-        private static void Press(KeyCode key)
-        {
-            Input.SetKey(key, true);
-            EngineLoop.Frame();
-            Input.SetKey(key, false);
-        }
-
-        [Fact]
-        public void ADefeatAtSixtyFivePercentLetsThePlayerPickOneOfTheThreeDefeatEvents()
-        {
-            StartAtTitle();
-            Assert.True(Flow().ResolveAndLoadAfterResult(0.65f, 2, false));
-            Frames(2);
-            Assert.Equal("DefeatEventSelection", Scene);
-            Assert.Contains("[[Defeat] Generic]\n[[Defeat] 30%]\n[[Defeat] 60%]", Screen);
-
-            Press(KeyCode.DownArrow);
-            Press(KeyCode.Return);
-            Frames(1);
-            Assert.Equal("Event_defeat_30_trg_after_result", Scene);
-            Assert.Contains("You scratched me. Not bad.", Screen);
-
-            Assert.True(Flow().ResolveAndLoadAfterResult(0.65f, 2, false));
-            Frames(2);
-            Press(KeyCode.Tab);
-            Frames(1);
-            Assert.True(EventTests.Requested(output.ToString(), "MetaHub"));
         }
 
         [Fact]
