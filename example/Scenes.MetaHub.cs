@@ -18,7 +18,7 @@ namespace Example
             MetaHubFlowEntry entry = Root("MetaHubFlowEntry").AddComponent<MetaHubFlowEntry>();
             Set(entry, "runFlowController", flow);
             Set(entry, "upgradeDatabase", Resources.Load<UpgradeDatabase>("Upgrades/UpgradeDatabase"));
-            Set(entry, "bossData", ScriptableObject.CreateInstance<BossData>());
+            Set(entry, "bossData", Resources.Load<BossData>("Bosses/BossData"));
             Set(Root("MetaHubRuntimeUI").AddComponent<MetaHubRuntimeUI>(), "flowEntry", entry);
         }
     }
