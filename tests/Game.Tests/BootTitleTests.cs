@@ -4,8 +4,6 @@ namespace Game.Tests
 {
     public sealed class BootTitleTests
     {
-        private const string SameBuild = "\"game.player_build_progress_reset_guid\":\"headless-build-0001\"";
-
         [Fact]
         public void BootPreloadsTitleAsksForItsMusicAndRoutesThere()
         {
@@ -24,7 +22,7 @@ namespace Game.Tests
             Assert.Contains("[開始]", fresh.Output);
             Assert.Contains("Event_loop0_trg_after_title", fresh.Output);
 
-            HostRun looped = new HostRun().Seed("{" + SameBuild + ",\"game.loop_count\":1}").Run("Title", "click 開始", "wait 2");
+            HostRun looped = new HostRun().Seed("{" + HostRun.SameBuild + ",\"game.loop_count\":1}").Run("Title", "click 開始", "wait 2");
             Assert.Contains("[scene] MetaHub", looped.Output);
             Assert.DoesNotContain("Event_loop0", looped.Output);
         }
@@ -32,7 +30,7 @@ namespace Game.Tests
         [Fact]
         public void ANewBuildResetsProgressAndTheSameBuildKeepsItAndItsLanguage()
         {
-            HostRun kept = new HostRun().Seed("{" + SameBuild + ",\"game.loop_count\":3,\"game.settings.language\":1}").Run("Title", "wait 1", "screen");
+            HostRun kept = new HostRun().Seed("{" + HostRun.SameBuild + ",\"game.loop_count\":3,\"game.settings.language\":1}").Run("Title", "wait 1", "screen");
             Assert.Equal("3", kept.Pref("game.loop_count"));
             Assert.Contains("Enter / Z / Space : Start Game", kept.LastScreen);
 
@@ -64,7 +62,7 @@ namespace Game.Tests
         [Fact]
         public void SettingsResetRestoresTheDefaultKeysAndEscapeCloses()
         {
-            var run = new HostRun().Seed("{" + SameBuild + ",\"game.settings.language\":1,\"game.settings.input.0\":107}");
+            var run = new HostRun().Seed("{" + HostRun.SameBuild + ",\"game.settings.language\":1,\"game.settings.input.0\":107}");
             run.Run("Title", "press O", "wait 1", "screen", "click Reset Keys", "wait 1", "screen", "press Escape", "wait 1", "screen");
 
             Assert.Contains("[Move Up 1: K]", run.Output);

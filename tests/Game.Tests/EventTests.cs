@@ -10,8 +10,6 @@ namespace Game.Tests
 {
     public sealed class EventTests
     {
-        private const string SameBuild = "\"game.player_build_progress_reset_guid\":\"headless-build-0001\"";
-
         internal static bool Requested(string output, string scene) => output.Contains("[scene] " + scene + "\n");
 
         [Fact]
@@ -51,7 +49,7 @@ namespace Game.Tests
         [Fact]
         public void RecollectionListsTheEventsAndPlaysOnlyUnlockedOnesBackToTitle()
         {
-            HostRun run = new HostRun().Seed("{" + SameBuild + ",\"game.settings.language\":1,\"game.event_archive.viewed_ids\":\"seq_loop0_intro\"}")
+            HostRun run = new HostRun().Seed("{" + HostRun.SameBuild + ",\"game.settings.language\":1,\"game.event_archive.viewed_ids\":\"seq_loop0_intro\"}")
                 .Run("Title", "press R", "wait 1", "screen", "press DownArrow", "press Return", "wait 2", "press UpArrow", "press Return", "wait 1", "screen", "press Tab", "wait 1");
 
             Assert.Contains("> 1. Opening [Unlocked]", run.Output);
@@ -67,8 +65,8 @@ namespace Game.Tests
         {
             // The boss is taken to a third of its HP, then the player stops and is shot down.
             string[] script = GameTests.BossKill.Take(28).Concat(new[] { "up Space", "wait 900", "press Return", "wait 2", "screen", "press DownArrow", "press DownArrow", "press Return", "wait 2", "screen" }).ToArray();
-            HostRun pick = GameTests.Game(",\"game.combat_event.viewed_ids\":\"combat_boss_hp_90\"", script);
-            HostRun skip = GameTests.Game(",\"game.combat_event.viewed_ids\":\"combat_boss_hp_90\"", script.Take(32).Concat(new[] { "press Tab", "wait 1" }).ToArray());
+            HostRun pick = GameTests.Game("", script);
+            HostRun skip = GameTests.Game("", script.Take(32).Concat(new[] { "press Tab", "wait 1" }).ToArray());
 
             Assert.Contains("[[Defeat] Generic]\n[[Defeat] 30%]\n[[Defeat] 60%]", pick.Output);
             Assert.Contains("[scene] Event_defeat_60_trg_after_result", pick.Output);

@@ -14,7 +14,7 @@ namespace Game.Tests
     public sealed class GameTests
     {
         // This build's progress, with the Game scene's combat event (J18) already seen.
-        private const string Build = "\"game.player_build_progress_reset_guid\":\"headless-build-0001\",\"game.combat_event.viewed_ids\":\"combat_boss_hp_90\"";
+        private const string Build = HostRun.SameBuild + ",\"game.combat_event.viewed_ids\":\"combat_boss_hp_90\"";
 
         // Up to (0.28, 2.18) under the boss, bombing at frame 60, 148 and 237 while the iai charges and releases
         // (76 frames held) five times: the boss dies before the bombs' cover runs out.

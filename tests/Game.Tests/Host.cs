@@ -12,6 +12,9 @@ namespace Game.Tests
     // input and a temporary GAME_DATA_DIR; returns what it printed and the PlayerPrefs it saved.
     public sealed class HostRun
     {
+        // A save made by this build: PlayerBuildProgressInitializer keeps its progress.
+        public const string SameBuild = "\"game.player_build_progress_reset_guid\":\"headless-build-0001\"";
+
         public string Output { get; private set; }
         public Dictionary<string, JsonElement> Prefs { get; private set; }
         public string DataDir { get; }

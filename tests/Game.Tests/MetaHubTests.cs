@@ -10,12 +10,10 @@ namespace Game.Tests
     // J9-J13 from the host's MetaHub scene, then the purchase rules on the shipped upgrade database.
     public sealed class MetaHubJobTests
     {
-        private const string Build = "\"game.player_build_progress_reset_guid\":\"headless-build-0001\"";
-
         [Fact]
         public void J9_ShopBuysByKeyAndButtonAndRefusesLockedOrUnaffordableNodes()
         {
-            HostRun run = new HostRun().Seed("{" + Build + ",\"game.wallet_fp\":600,\"game.loop_count\":2}")
+            HostRun run = new HostRun().Seed("{" + HostRun.SameBuild + ",\"game.wallet_fp\":600,\"game.loop_count\":2}")
                 .Run("MetaHub", "wait 2", "screen", "press Alpha3", "press Alpha1", "click NodeButton_2", "press Alpha3", "wait 1", "screen");
 
             Assert.Contains("[3] Revive+ I  (500 修練値)  -  前提未達", run.Output);
@@ -31,7 +29,7 @@ namespace Game.Tests
         [Fact]
         public void J10_StartRequestsTheGameSceneAndBackLoadsTitle()
         {
-            string seed = "{" + Build + ",\"game.loop_count\":1}";
+            string seed = "{" + HostRun.SameBuild + ",\"game.loop_count\":1}";
             HostRun start = new HostRun().Seed(seed).Run("MetaHub", "wait 2", "click 次のループへ", "wait 2", "screen");
             HostRun back = new HostRun().Seed(seed).Run("MetaHub", "wait 2", "click BackToTitleButton");
 
@@ -43,7 +41,7 @@ namespace Game.Tests
         [Fact]
         public void J11_PracticeSelectorPicksAReachedPhaseAndStartsIt()
         {
-            HostRun run = new HostRun().Seed("{" + Build + ",\"game.practice.max_reached_phase\":3}")
+            HostRun run = new HostRun().Seed("{" + HostRun.SameBuild + ",\"game.practice.max_reached_phase\":3}")
                 .Run("MetaHub", "wait 2", "click PracticePhaseSelector", "click 3. P3", "wait 1", "screen", "click StartPracticeButton", "wait 2", "screen");
 
             Assert.Contains("3. P3 v", run.Output);
@@ -54,7 +52,7 @@ namespace Game.Tests
         [Fact]
         public void J12_BossStartTogglesShowOnceBoughtAndReachedAndKeepTheirState()
         {
-            HostRun run = new HostRun().Seed("{" + Build + ",\"game.practice.max_reached_phase\":15,\"game.meta.purchased_nodes\":\"musou|meikyo\"}")
+            HostRun run = new HostRun().Seed("{" + HostRun.SameBuild + ",\"game.practice.max_reached_phase\":15,\"game.meta.purchased_nodes\":\"musou|meikyo\"}")
                 .Run("MetaHub", "wait 2", "click MusouToggleButton", "wait 1", "screen");
             HostRun again = new HostRun(run.DataDir).Run("MetaHub", "wait 2", "screen");
 
@@ -67,7 +65,7 @@ namespace Game.Tests
         [Fact]
         public void J13_DebugKeysEditLoopAndWalletAndResetProgress()
         {
-            HostRun run = new HostRun().Seed("{" + Build + ",\"game.wallet_fp\":500,\"game.loop_count\":1,\"game.meta.purchased_nodes\":\"bomb_plus_1\"}")
+            HostRun run = new HostRun().Seed("{" + HostRun.SameBuild + ",\"game.wallet_fp\":500,\"game.loop_count\":1,\"game.meta.purchased_nodes\":\"bomb_plus_1\"}")
                 .Run("MetaHub", "wait 2", "press F2", "press F2", "press F1", "press F4", "press F3", "press F3", "wait 1", "screen", "press F8", "wait 1", "screen");
 
             Assert.Contains("ループ数: 2", run.Output);

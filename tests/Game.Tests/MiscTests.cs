@@ -33,8 +33,7 @@ namespace Game.Tests
             HostRun empty = new HostRun().Run("Result", "wait 2");
             Assert.Contains("[scene] MetaHub", empty.Output);
 
-            HostRun run = new HostRun().Seed("{\"game.player_build_progress_reset_guid\":\"headless-build-0001\",\"game.combat_event.viewed_ids\":\"combat_boss_hp_90\"}")
-                .Run("Game", "wait 1500", "load Result", "wait 2", "screen", "press Return", "wait 2");
+            HostRun run = GameTests.Game("", "wait 1500", "load Result", "wait 2", "screen", "press Return", "wait 2");
             Assert.Contains("確定修練値: 1   所持修練値: 0 -> 1", run.LastScreen);
             Assert.Contains("[scene] Event_defeat_generic_trg_after_result", run.Output);
         }

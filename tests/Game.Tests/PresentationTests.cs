@@ -8,14 +8,12 @@ namespace Game.Tests
     // banner and the play area synced from the background, the BGM cues, the hitbox lines.
     public sealed class PresentationTests
     {
-        private const string Build = "\"game.player_build_progress_reset_guid\":\"headless-build-0001\"";
-
         private static int Lines(string screen) => int.Parse(Regex.Match(screen, @"lines drawn: (\d+)").Groups[1].Value);
 
         [Fact]
         public void J18_TheBossHpTriggerOpensTheDialogueWhichHoldsTheFightUntilItEndsAndNeverOpensAgain()
         {
-            HostRun run = new HostRun().Seed("{" + Build + "}").Run("Game", "down Space", "wait 100", "screen", "wait 30", "screen",
+            HostRun run = new HostRun().Seed("{" + HostRun.SameBuild + "}").Run("Game", "down Space", "wait 100", "screen", "wait 30", "screen",
                 "press Z", "screen", "press Tab", "wait 30", "screen");
             HostRun again = new HostRun(run.DataDir).Run("Game", "down Space", "wait 100", "screen");
             string[] screens = GameTests.Screens(run);
@@ -48,7 +46,7 @@ namespace Game.Tests
         [Fact]
         public void J19_ARunStartedFromMetaHubShowsItsDayThenTheBannerFades()
         {
-            HostRun run = new HostRun().Seed("{" + Build + "}").Run("MetaHub", "wait 2", "click 次のループへ", "wait 1", "screen", "wait 150", "screen");
+            HostRun run = new HostRun().Seed("{" + HostRun.SameBuild + "}").Run("MetaHub", "wait 2", "click 次のループへ", "wait 1", "screen", "wait 150", "screen");
 
             Assert.Contains("1日目", GameTests.Screens(run)[0]);
             Assert.DoesNotContain("1日目", run.LastScreen);
