@@ -37,14 +37,7 @@ namespace Example
                 Set(hud, field, Text(hudRoot, field));
             }
 
-            GameObject resultCanvas = Root("ResultCanvas", typeof(RectTransform), typeof(Canvas));
-            GameObject resultRoot = Child(resultCanvas, "ResultRoot");
-            ResultPresenter result = resultCanvas.AddComponent<ResultPresenter>();
-            Set(result, "root", resultRoot);
-            foreach (string field in new[] { "headerText", "grazeText", "killText", "phaseText", "iaiClearText", "stageText", "carryText", "confirmedText", "walletText" })
-            {
-                Set(result, field, Text(resultRoot, field));
-            }
+            ResultPresenter result = ResultCanvas();
 
             GameController game = Root("GameController").AddComponent<GameController>();
             Set(game, "balanceConfig", ScriptableObject.CreateInstance<BalanceConfig>());
@@ -83,6 +76,21 @@ namespace Example
             ProjectilePool pool = Root(name).AddComponent<ProjectilePool>();
             Set(pool, "projectilePrefab", Template(name + "Template").AddComponent<PooledProjectile>());
             return pool;
+        }
+
+        // The result panel with its TMP texts, which the Game and Result scenes hold.
+        private static ResultPresenter ResultCanvas()
+        {
+            GameObject resultCanvas = Root("ResultCanvas", typeof(RectTransform), typeof(Canvas));
+            GameObject resultRoot = Child(resultCanvas, "ResultRoot");
+            ResultPresenter result = resultCanvas.AddComponent<ResultPresenter>();
+            Set(result, "root", resultRoot);
+            foreach (string field in new[] { "headerText", "grazeText", "killText", "phaseText", "iaiClearText", "stageText", "carryText", "confirmedText", "walletText" })
+            {
+                Set(result, field, Text(resultRoot, field));
+            }
+
+            return result;
         }
 
         private static GameObject Child(GameObject parent, string name)

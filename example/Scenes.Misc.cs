@@ -6,7 +6,6 @@ using Game.Controllers;
 using Game.Data;
 using Game.Systems;
 using Game.UI;
-using TMPro;
 using UnityEngine;
 
 namespace Example
@@ -23,19 +22,7 @@ namespace Example
         {
             RunFlowController flow = Flow();
             MainCamera();
-            GameObject canvas = Root("ResultCanvas", typeof(RectTransform), typeof(Canvas));
-            GameObject panel = new GameObject("ResultPanel", typeof(RectTransform));
-            panel.transform.SetParent(canvas.transform, false);
-            panel.SetActive(false);
-            ResultPresenter presenter = canvas.AddComponent<ResultPresenter>();
-            Set(presenter, "root", panel);
-            foreach (string field in new[] { "headerText", "grazeText", "killText", "phaseText", "iaiClearText", "stageText", "carryText", "confirmedText", "walletText" })
-            {
-                GameObject text = new GameObject(field, typeof(RectTransform), typeof(TextMeshProUGUI));
-                text.transform.SetParent(panel.transform, false);
-                Set(presenter, field, text.GetComponent<TextMeshProUGUI>());
-            }
-
+            ResultPresenter presenter = ResultCanvas();
             ResultFlowEntry entry = Root("ResultFlowEntry").AddComponent<ResultFlowEntry>();
             Set(entry, "runFlowController", flow);
             Set(entry, "resultPresenter", presenter);

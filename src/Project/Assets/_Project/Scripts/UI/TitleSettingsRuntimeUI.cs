@@ -301,26 +301,15 @@ namespace Game.UI
                     DrawLanguageRow(pointer, labelRect, valueRect, buttonRect);
                     return;
                 case ResetKeysRow:
-                    if (row == cursorIndex)
-                    {
-                        GUI.Label(labelRect, pointer);
-                    }
-
-                    if (GUI.Button(buttonRect, UiTextCatalog.ResetKeys))
-                    {
-                        SubmitRow(row);
-                    }
-                    return;
                 case BackRow:
                     if (row == cursorIndex)
                     {
                         GUI.Label(labelRect, pointer);
                     }
 
-                    if (GUI.Button(buttonRect, UiTextCatalog.Back))
+                    if (GUI.Button(buttonRect, row == ResetKeysRow ? UiTextCatalog.ResetKeys : UiTextCatalog.Back))
                     {
-                        SfxDirector.Play(buttonSubmitCue);
-                        Close();
+                        SubmitRow(row);
                     }
                     return;
             }
