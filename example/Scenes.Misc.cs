@@ -40,7 +40,7 @@ namespace Example
 
             DanmakuPreviewRunner runner = Root("DanmakuPreviewRunner").AddComponent<DanmakuPreviewRunner>();
             Set(runner, "stageTimelineData", ScriptableObject.CreateInstance<StageTimelineData>());
-            Set(runner, "bossData", ScriptableObject.CreateInstance<BossData>());
+            Set(runner, "bossData", Resources.Load<BossData>("Bosses/BossData"));
             Set(runner, "enemyPool", enemyPool);
             Set(runner, "enemyProjectilePool", projectilePool);
             Set(runner, "playerDummy", player.transform);

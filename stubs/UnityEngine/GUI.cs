@@ -93,9 +93,22 @@ namespace UnityEngine
     {
         public static Event current { get; set; }
         public EventType type { get; set; } = EventType.Repaint;
-        public Vector2 mousePosition { get; set; }
+        internal Vector2 screenPosition;
         public int button { get; set; }
         public void Use() => type = EventType.Used;
+
+        // In GUI space: the top-left screen point through the inverse of the GUI.matrix in force, less the group offset.
+        public Vector2 mousePosition
+        {
+            get
+            {
+                Matrix4x4 m = GUI.matrix;
+                float x = screenPosition.x - m.m03;
+                float y = screenPosition.y - m.m13;
+                float det = m.m00 * m.m11 - m.m01 * m.m10;
+                return new Vector2((m.m11 * x - m.m01 * y) / det, (m.m00 * y - m.m10 * x) / det) - GUI.groupOffset;
+            }
+        }
     }
 
     public static class GUIUtility
@@ -128,7 +141,7 @@ namespace UnityEngine
             {
                 type = mouseDown ? EventType.MouseDown : EventType.Repaint,
                 button = Input.GetMouseButtonDown(1) && !Input.GetMouseButtonDown(0) ? 1 : 0,
-                mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y)
+                screenPosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y)
             };
         }
 

@@ -25,8 +25,10 @@ namespace Game.Tests
             Assert.True(Requested(keys.Output, "Game"));
             Assert.Equal("seq_loop0_intro", keys.Pref("game.event_archive.viewed_ids"));
 
-            HostRun clicks = new HostRun().Run("Event_loop0_trg_after_title", "mouse 960 540", "press Mouse0", "press Return", "wait 1", "screen",
-                "click Info ON", "click Talk ON", "wait 1", "screen", "press Tab");
+            // At half size, a click on the toggles in the corner leaves the line; one in the middle moves it on.
+            HostRun clicks = new HostRun().Run("Event_loop0_trg_after_title", "resolution 960 540", "mouse 40 65", "press Mouse0", "wait 1", "screen",
+                "mouse 480 270", "press Mouse0", "press Return", "wait 1", "screen", "click Info ON", "click Talk ON", "wait 1", "screen", "press Tab");
+            Assert.Contains("Narrator [Center]\nDay one.", clicks.Output);
             Assert.Contains("Swordswoman [Left]\nSteel first, questions later.", clicks.Output);
             Assert.Contains("[Info OFF]\n[Talk OFF]\n[Skip Event]\nlines drawn: 0\n--- end ---", clicks.LastScreen);
             Assert.True(Requested(clicks.Output, "Game"));
