@@ -1,6 +1,13 @@
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using Example;
+using Game.Controllers;
+using Game.Data;
+using Game.Systems;
+using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
@@ -78,5 +85,32 @@ namespace Game.Tests
         private static float Position(string view, string name, int axis) => Value(Sprite(view, name), axis);
 
         private static float Value(Match match, int group) => float.Parse(match.Groups[group].Value, CultureInfo.InvariantCulture);
+    }
+
+    [Collection("engine")]
+    public sealed class DanmakuPreviewRuleTests
+    {
+        [Fact]
+        public void APhaseWithTimedMobSpawnsSpawnsItsMobsInThePreview()
+        {
+            EngineCollection.FreshPrefs();
+            Scenes.RegisterAll();
+            EngineLoop.Start(typeof(RunFlowController).Assembly, "DanmakuPreview");
+            BossData boss = ScriptableObject.CreateInstance<BossData>();
+            FieldInfo phasesField = typeof(BossData).GetField("phases", BindingFlags.Instance | BindingFlags.NonPublic);
+            BossData.PhaseData[] phases = (BossData.PhaseData[])phasesField.GetValue(boss);
+            phases[2].enableMobPhase = true;
+            phases[2].mobEnableTimedSpawns = true;
+            phases[2].mobSpawnIntervalSeconds = 0.1f;
+            phases[2].mobMaxSpawnCount = 3;
+            phases[2].mobTimedSpawnSettings = new[] { new BossData.MobSpawnSetting { enabled = true, useFixedPosition = true, fixedPosition = new Vector2(0f, 2f), hp = 10f } };
+            typeof(DanmakuPreviewRunner).GetField("bossData", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Object.FindFirstObjectByType<DanmakuPreviewRunner>(), boss);
+            for (int i = 0; i < 30; i++)
+            {
+                EngineLoop.Frame();
+            }
+
+            Assert.Equal(3, Object.FindFirstObjectByType<EnemyPool>().ActiveEnemies.Count(enemy => enemy.IsActive && !enemy.IsBossMode));
+        }
     }
 }

@@ -2790,7 +2790,7 @@ namespace Game.Controllers
             out float rotation,
             out float flipXSign)
         {
-            flipXSign = strike.FlipXSign < 0f ? 1f : -1f;
+            flipXSign = strike.FlipXSign < 0f ? -1f : 1f;
             Transform visualTransform = strike.EffectRenderer != null
                 ? strike.EffectRenderer.transform
                 : strike.TelegraphRenderer != null ? strike.TelegraphRenderer.transform : null;
@@ -2805,7 +2805,7 @@ namespace Game.Controllers
                 shapeScaleY = profile.ScaleHitShapeWithVisual
                     ? Mathf.Abs(visualTransform.lossyScale.y)
                     : 1f;
-                flipXSign = visualTransform.localScale.x < 0f ? 1f : -1f;
+                flipXSign = visualTransform.localScale.x < 0f ? -1f : 1f;
             }
             else
             {

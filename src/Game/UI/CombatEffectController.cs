@@ -45,6 +45,15 @@ namespace Game.UI
             BuildPool();
         }
 
+        private void OnDestroy()
+        {
+            if (whiteSprite != null)
+            {
+                Destroy(whiteSprite.texture);
+                Destroy(whiteSprite);
+            }
+        }
+
         private void Update()
         {
             float deltaTime = Time.deltaTime;

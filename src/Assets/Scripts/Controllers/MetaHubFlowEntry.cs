@@ -319,7 +319,7 @@ namespace Game.Controllers
                 return;
             }
 
-            BuildVisibleNodeIndexList(visibleNodeIndices, 8);
+            BuildVisibleNodeIndexList(visibleNodeIndices, 9);
             int visibleCount = visibleNodeIndices.Count;
             for (int row = 0; row < visibleCount; row++)
             {

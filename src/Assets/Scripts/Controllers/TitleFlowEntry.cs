@@ -120,6 +120,12 @@ namespace Game.Controllers
 
             if (GameSettingsState.IsUiSubmitPressed() || Input.GetKeyDown(startKey) || Input.GetKeyDown(altStartKey))
             {
+                // The event system submits the focused title menu button itself; only the alt start key is left to route here.
+                if (IsTitleMenuButtonFocused() && !Input.GetKeyDown(altStartKey))
+                {
+                    return;
+                }
+
                 SfxDirector.Play(buttonSubmitCue);
                 TryRouteFromTitle();
             }
@@ -566,6 +572,15 @@ namespace Game.Controllers
             }
 
             return settingsRuntimeUI;
+        }
+
+        private bool IsTitleMenuButtonFocused()
+        {
+            GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+            return selected != null && selected.activeInHierarchy &&
+                   ((startButton != null && selected == startButton.gameObject) ||
+                    (recollectionButton != null && selected == recollectionButton.gameObject) ||
+                    (settingsButton != null && selected == settingsButton.gameObject));
         }
 
         private void SelectTitleMenuDefault()

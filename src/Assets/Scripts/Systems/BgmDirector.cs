@@ -1196,6 +1196,7 @@ namespace Game.Systems
         private void CancelQueuedTransition()
         {
             hasQueuedTransition = false;
+            isFadingOutToSilence = false;
             pendingSwitchTimingDelayTimer = 0f;
             pendingSilentGapTimer = 0f;
             queuedClip = null;
@@ -1424,6 +1425,11 @@ namespace Game.Systems
                 {
                     activeSource.volume = activeSourceTargetVolume;
                 }
+            }
+
+            if (isCrossfading)
+            {
+                inactiveSourceTargetVolume = ResolveCueTargetVolume(currentCue);
             }
 
             if (inactiveSource != null && currentCue == BgmCueId.None)

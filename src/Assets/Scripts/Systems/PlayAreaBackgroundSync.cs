@@ -169,6 +169,10 @@ namespace Game.Systems
         {
             CacheFallbackBossPortraitSprite();
             TrySync(force: true);
+            if (activeBossPipLoopClip != null && !bossPipAnimationPaused)
+            {
+                TryStartBossPipVideoPlayback(activeBossPipLoopClip, activeBossPipStillSprite);
+            }
         }
 
         private void OnDisable()
@@ -1183,6 +1187,7 @@ namespace Game.Systems
             if (runtimeBossPipVideoTexture != null)
             {
                 runtimeBossPipVideoTexture.Release();
+                DestroyRuntimeObject(runtimeBossPipVideoTexture);
             }
 
             runtimeBossPipVideoTexture = new RenderTexture(width, height, 0, RenderTextureFormat.ARGB32);

@@ -106,9 +106,9 @@ namespace Game.Systems
         [ContextMenu("Capture Current Transform As Base")]
         public void CaptureCurrentTransformAsBase()
         {
-            baseLocalPosition = transform.localPosition;
+            baseLocalPosition = (Vector2)transform.localPosition - rectLocalOffset;
             baseLocalScale = transform.localScale;
-            baseLocalRotationDegrees = transform.localEulerAngles.z;
+            baseLocalRotationDegrees = transform.localEulerAngles.z - rectRotationDegrees;
             currentOffset = Vector2.zero;
             hasCurrentOffset = false;
         }

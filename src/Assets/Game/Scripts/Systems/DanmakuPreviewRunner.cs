@@ -318,8 +318,8 @@ namespace Game.Systems
                 phase.disableTimeTransition = true;
             }
 
-            currentPreviewPhase = phase;
             SetupMobPhasePreview(phase);
+            currentPreviewPhase = phase;
             previewBoss.transform.position = ResolvePreviewBossPhasePosition(phase);
             previewBoss.ApplyBossPhaseSettings(phase);
             ApplyPreviewBackgroundScroll(0f);

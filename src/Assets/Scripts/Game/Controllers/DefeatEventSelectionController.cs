@@ -302,7 +302,7 @@ namespace Game.Controllers
             {
                 if (buttons[i] != null)
                 {
-                    buttons[i].interactable = i != selectedIndex;
+                    buttons[i].interactable = true;
                 }
             }
         }

@@ -1618,7 +1618,7 @@ namespace Game.Controllers
 
             var prev = GUI.color;
             GUI.color = color;
-            GUI.DrawTexture(rect, whiteTex, ScaleMode.StretchToFill, alphaBlend: false);
+            GUI.DrawTexture(rect, whiteTex, ScaleMode.StretchToFill, alphaBlend: true);
             GUI.color = prev;
         }
 
@@ -1748,6 +1748,7 @@ namespace Game.Controllers
                 var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                 if (!tex.LoadImage(bytes, false))
                 {
+                    Destroy(tex);
                     return null;
                 }
 

@@ -1721,6 +1721,11 @@ namespace Game.Data
                 merged.laserWidth = baseline.laserWidth;
             }
 
+            if (merged.laserTelegraphColor.a <= 0f)
+            {
+                merged.laserTelegraphColor = baseline.laserTelegraphColor;
+            }
+
             if (merged.effectStrikeTelegraphSeconds <= 0f)
             {
                 merged.effectStrikeTelegraphSeconds = baseline.effectStrikeTelegraphSeconds;

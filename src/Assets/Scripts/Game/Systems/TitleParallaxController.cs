@@ -236,7 +236,7 @@ namespace Game.Systems
             {
                 if (layers[i] != null)
                 {
-                    layers[i].SetRevealAlpha(enableTimedReveal ? 0f : 1f);
+                    layers[i].SetRevealAlpha(enableTimedReveal && Application.isPlaying ? 0f : 1f);
                 }
             }
 
@@ -296,7 +296,7 @@ namespace Game.Systems
 
         private void TickTimedReveal(float deltaTime)
         {
-            if (!Application.isPlaying || !enableTimedReveal)
+            if (!Application.isPlaying)
             {
                 return;
             }
@@ -307,7 +307,11 @@ namespace Game.Systems
             }
 
             revealElapsedSeconds += Mathf.Max(0f, deltaTime);
-            ApplyTimedReveal(revealElapsedSeconds);
+            if (enableTimedReveal)
+            {
+                ApplyTimedReveal(revealElapsedSeconds);
+            }
+
             TryRequestTitleBgmForElapsed(revealElapsedSeconds);
             TryRequestTitleCallForElapsed(revealElapsedSeconds);
         }

@@ -802,7 +802,7 @@ namespace Game.UI
         {
             var runtime = new RuntimeOverlaySprite
             {
-                actorId = string.IsNullOrEmpty(action.actorId) ? $"combat_{runtimeOverlaySprites.Count}" : action.actorId,
+                actorId = string.IsNullOrEmpty(action.actorId) ? Guid.NewGuid().ToString("N") : action.actorId,
                 sprite = action.sprite,
                 normalizedPosition = action.normalizedPosition,
                 normalizedSize = action.normalizedSize,
@@ -1860,7 +1860,10 @@ namespace Game.UI
                 coverRect.height = coverHeight;
             }
 
+            GUI.BeginGroup(rect);
+            coverRect.position -= rect.position;
             GUI.DrawTextureWithTexCoords(coverRect, sprite.texture, uv, true);
+            GUI.EndGroup();
         }
 
         [Serializable]

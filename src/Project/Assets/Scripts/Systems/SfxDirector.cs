@@ -369,7 +369,7 @@ namespace Game.Systems
             source.volume = ResolveMasterVolume(useVoiceVolume);
             source.pitch = pitchMax > pitchMin ? Random.Range(pitchMin, pitchMax) : pitchMin;
 
-            var finalVolume = Mathf.Clamp(spec.ResolvedVolume * volumeScale, 0f, VoiceVolumeScale);
+            var finalVolume = Mathf.Clamp(spec.ResolvedVolume * volumeScale * (useVoiceVolume ? VoiceVolumeScale : 1f), 0f, VoiceVolumeScale);
             PlaySpecLayers(source, spec, finalVolume);
         }
 
@@ -406,7 +406,7 @@ namespace Game.Systems
             source.volume = ResolveMasterVolume(true);
             source.pitch = pitchMax > pitchMin ? Random.Range(pitchMin, pitchMax) : pitchMin;
 
-            var finalVolume = Mathf.Clamp(spec.ResolvedVolume * volumeScale, 0f, VoiceVolumeScale);
+            var finalVolume = Mathf.Clamp(spec.ResolvedVolume * volumeScale * VoiceVolumeScale, 0f, VoiceVolumeScale);
             PlaySpecLayers(source, spec, finalVolume);
         }
 
@@ -418,11 +418,9 @@ namespace Game.Systems
         private float ResolveMasterVolume(bool useVoiceVolume)
         {
             var settingsVolume = useVoiceVolume ? GameSettingsState.VoiceVolume : GameSettingsState.SfxVolume;
-            var voiceScale = useVoiceVolume ? VoiceVolumeScale : 1f;
 
             return Mathf.Clamp01(masterVolume) *
-                   Mathf.Clamp01(settingsVolume) *
-                   voiceScale;
+                   Mathf.Clamp01(settingsVolume);
         }
 
         private static AudioClip ResolvePrimaryClip(AudioClip clip, AudioClip[] layers)
