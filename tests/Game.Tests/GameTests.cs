@@ -189,6 +189,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheVoiceVolumeSettingScalesAVoiceOverItsWholeRange()
+        {
+            EngineCollection.FreshPrefs();
+            float Volume(float setting)
+            {
+                GameSettingsState.SetVoiceVolume(setting);
+                AudioClip clip = AudioClip.Create("voice " + setting, 44100, 1, 44100, false);
+                SfxDirector.PlayVoice(new SfxPlaybackSpec { clip = clip });
+                return UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(source => source.clip == clip).volume;
+            }
+
+            Assert.Equal(2f * Volume(0.5f), Volume(1f), 4);
+        }
+
+        [Fact]
         public void TheHitChainCountsOneHitPerCooldownAndBreaksWhenItsGraceRunsOut()
         {
             HitChainSystem chain = new HitChainSystem();

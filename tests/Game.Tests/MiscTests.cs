@@ -87,30 +87,72 @@ namespace Game.Tests
         private static float Value(Match match, int group) => float.Parse(match.Groups[group].Value, CultureInfo.InvariantCulture);
     }
 
+    // The preview scene of the host, its runner handed a fresh BossData whose third phase (the one it previews) a case sets.
     [Collection("engine")]
     public sealed class DanmakuPreviewRuleTests
     {
-        [Fact]
-        public void APhaseWithTimedMobSpawnsSpawnsItsMobsInThePreview()
+        private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+
+        private static void Set(object target, string field, object value) => target.GetType().GetField(field, Private).SetValue(target, value);
+
+        private static DanmakuPreviewRunner StartPreview(out BossData.PhaseData[] phases)
         {
             EngineCollection.FreshPrefs();
             Scenes.RegisterAll();
             EngineLoop.Start(typeof(RunFlowController).Assembly, "DanmakuPreview");
+            DanmakuPreviewRunner runner = Object.FindFirstObjectByType<DanmakuPreviewRunner>();
             BossData boss = ScriptableObject.CreateInstance<BossData>();
-            FieldInfo phasesField = typeof(BossData).GetField("phases", BindingFlags.Instance | BindingFlags.NonPublic);
-            BossData.PhaseData[] phases = (BossData.PhaseData[])phasesField.GetValue(boss);
+            phases = (BossData.PhaseData[])typeof(BossData).GetField("phases", Private).GetValue(boss);
+            Set(runner, "bossData", boss);
+            return runner;
+        }
+
+        private static EnemyController[] Enemies(bool boss) => Object.FindFirstObjectByType<EnemyPool>().ActiveEnemies.Where(enemy => enemy.IsActive && enemy.IsBossMode == boss).ToArray();
+
+        [Fact]
+        public void APhaseWithTimedMobSpawnsSpawnsItsMobsInThePreview()
+        {
+            StartPreview(out BossData.PhaseData[] phases);
             phases[2].enableMobPhase = true;
             phases[2].mobEnableTimedSpawns = true;
             phases[2].mobSpawnIntervalSeconds = 0.1f;
             phases[2].mobMaxSpawnCount = 3;
             phases[2].mobTimedSpawnSettings = new[] { new BossData.MobSpawnSetting { enabled = true, useFixedPosition = true, fixedPosition = new Vector2(0f, 2f), hp = 10f } };
-            typeof(DanmakuPreviewRunner).GetField("bossData", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Object.FindFirstObjectByType<DanmakuPreviewRunner>(), boss);
             for (int i = 0; i < 30; i++)
             {
                 EngineLoop.Frame();
             }
 
-            Assert.Equal(3, Object.FindFirstObjectByType<EnemyPool>().ActiveEnemies.Count(enemy => enemy.IsActive && !enemy.IsBossMode));
+            Assert.Equal(3, Enemies(false).Length);
+        }
+
+        [Fact]
+        public void AnEffectStrikeHitsWhereItsVisualsHitOffsetIsDrawn()
+        {
+            DanmakuPreviewRunner runner = StartPreview(out BossData.PhaseData[] phases);
+            FieldInfo mode = typeof(DanmakuPreviewRunner).GetField("previewMode", Private);
+            mode.SetValue(runner, System.Enum.Parse(mode.FieldType, "SinglePattern"));
+            Set(runner, "singlePattern", BossData.BossAttackPattern.EffectStrike);
+            BulletVisualProfile visual = ScriptableObject.CreateInstance<BulletVisualProfile>();
+            Sprite sprite = Sprite.Create(new Texture2D(16, 16), new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f), 16f);
+            Set(visual, "sprite", sprite);
+            Set(visual, "hitOffset", new Vector2(1f, 0f));
+            phases[2].attackElements[0].mainPattern.visual = visual;
+
+            // Up to the first frame the strike is active, and where its sprite is drawn then.
+            Vector2 center = Vector2.zero;
+            for (int i = 0; i < 300 && center == Vector2.zero; i++)
+            {
+                EngineLoop.Frame();
+                SpriteRenderer drawn = Object.FindObjectsByType<SpriteRenderer>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).FirstOrDefault(renderer => renderer.enabled && renderer.sprite == sprite);
+                if (drawn != null && Enemies(true)[0].IntersectsActiveEffectStrike(drawn.transform.position, 1.5f))
+                {
+                    center = drawn.transform.position;
+                }
+            }
+
+            Assert.True(Enemies(true)[0].IntersectsActiveEffectStrike(center + new Vector2(1f, 0f), 0.01f));
+            Assert.False(Enemies(true)[0].IntersectsActiveEffectStrike(center - new Vector2(1f, 0f), 0.01f));
         }
     }
 }
