@@ -1197,6 +1197,7 @@ namespace Game.Systems
         {
             hasQueuedTransition = false;
             isFadingOutToSilence = false;
+            isFadingInFromSilence = false;
             pendingSwitchTimingDelayTimer = 0f;
             pendingSilentGapTimer = 0f;
             queuedClip = null;
