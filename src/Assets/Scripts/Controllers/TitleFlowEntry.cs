@@ -48,6 +48,7 @@ namespace Game.Controllers
         private bool recollectionMode;
         private bool settingsMode;
         private int recollectionIndex;
+        private int recollectionOpenedFrame = -1;
 
         private void OnEnable()
         {
@@ -114,6 +115,12 @@ namespace Game.Controllers
 
             if (recollectionMode)
             {
+                // The recollection button's own click has used this frame's confirm press.
+                if (recollectionOpenedFrame == Time.frameCount)
+                {
+                    return;
+                }
+
                 TickRecollectionInput();
                 return;
             }
@@ -138,6 +145,7 @@ namespace Game.Controllers
 
         public void OnRecollectionPressed()
         {
+            recollectionOpenedFrame = Time.frameCount;
             recollectionMode = true;
             settingsMode = false;
             UpdateTitleMenuVisibility();
