@@ -87,13 +87,11 @@ namespace Game.Tests
         private static float Value(Match match, int group) => float.Parse(match.Groups[group].Value, CultureInfo.InvariantCulture);
     }
 
-    // The preview scene of the host, its runner handed a fresh BossData whose third phase (the one it previews) a case sets.
+    // The host's preview scene with its runner handed a fresh BossData; each case sets up the third phase, the one it previews.
     [Collection("engine")]
     public sealed class DanmakuPreviewRuleTests
     {
         private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
-
-        private static void Set(object target, string field, object value) => target.GetType().GetField(field, Private).SetValue(target, value);
 
         private static DanmakuPreviewRunner StartPreview(out BossData.PhaseData[] phases)
         {
@@ -103,7 +101,7 @@ namespace Game.Tests
             DanmakuPreviewRunner runner = Object.FindFirstObjectByType<DanmakuPreviewRunner>();
             BossData boss = ScriptableObject.CreateInstance<BossData>();
             phases = (BossData.PhaseData[])typeof(BossData).GetField("phases", Private).GetValue(boss);
-            Set(runner, "bossData", boss);
+            Scenes.Set(runner, "bossData", boss);
             return runner;
         }
 
@@ -132,11 +130,11 @@ namespace Game.Tests
             DanmakuPreviewRunner runner = StartPreview(out BossData.PhaseData[] phases);
             FieldInfo mode = typeof(DanmakuPreviewRunner).GetField("previewMode", Private);
             mode.SetValue(runner, System.Enum.Parse(mode.FieldType, "SinglePattern"));
-            Set(runner, "singlePattern", BossData.BossAttackPattern.EffectStrike);
+            Scenes.Set(runner, "singlePattern", BossData.BossAttackPattern.EffectStrike);
             BulletVisualProfile visual = ScriptableObject.CreateInstance<BulletVisualProfile>();
-            Sprite sprite = Sprite.Create(new Texture2D(16, 16), new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f), 16f);
-            Set(visual, "sprite", sprite);
-            Set(visual, "hitOffset", new Vector2(1f, 0f));
+            Sprite sprite = Scenes.BlankSprite(16, 16, 16f);
+            Scenes.Set(visual, "sprite", sprite);
+            Scenes.Set(visual, "hitOffset", new Vector2(1f, 0f));
             phases[2].attackElements[0].mainPattern.visual = visual;
 
             // Up to the first frame the strike is active, and where its sprite is drawn then.
