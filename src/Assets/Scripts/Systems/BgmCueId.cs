@@ -1,7 +1,3 @@
-using Game.Data;
-using UnityEngine;
-using UnityEngine.SceneManagement;
-
 namespace Game.Systems
 {
     public enum BgmCueId
