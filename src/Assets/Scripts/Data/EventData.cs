@@ -1,6 +1,3 @@
-using Game.Systems;
-using UnityEngine;
-
 namespace Game.Data
 {
     public enum EventTriggerTiming

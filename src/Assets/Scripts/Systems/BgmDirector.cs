@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Game.Data;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.Serialization;

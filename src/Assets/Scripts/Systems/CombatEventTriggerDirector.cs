@@ -1,5 +1,4 @@
 using Game.Data;
-using UnityEngine;
 
 namespace Game.Systems
 {

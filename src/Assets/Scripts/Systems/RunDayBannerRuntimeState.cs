@@ -1,6 +1,3 @@
-using Game.Controllers;
-using UnityEngine;
-
 namespace Game.Systems
 {
     /// <summary>周回を跨いで日数演出だけを渡す一時状態。</summary>

@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace Game.Systems
 {
     /// <summary>Per-run display input before run counters are incremented.</summary>
