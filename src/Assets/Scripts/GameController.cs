@@ -1160,15 +1160,15 @@ namespace Game
             float yMax = stageTimelineData.ProjectileDespawnYMax;
 
             float maxSqrDistance = 0f;
-            Vector3 topLeft = new Vector3(xMin, yMin, origin.z);
-            Vector3 topRight = new Vector3(xMin, yMax, origin.z);
-            Vector3 bottomLeft = new Vector3(xMax, yMin, origin.z);
-            Vector3 bottomRight = new Vector3(xMax, yMax, origin.z);
+            Vector3 bottomLeft = new Vector3(xMin, yMin, origin.z);
+            Vector3 topLeft = new Vector3(xMin, yMax, origin.z);
+            Vector3 bottomRight = new Vector3(xMax, yMin, origin.z);
+            Vector3 topRight = new Vector3(xMax, yMax, origin.z);
 
-            maxSqrDistance = Mathf.Max(maxSqrDistance, (topLeft - origin).sqrMagnitude);
-            maxSqrDistance = Mathf.Max(maxSqrDistance, (topRight - origin).sqrMagnitude);
             maxSqrDistance = Mathf.Max(maxSqrDistance, (bottomLeft - origin).sqrMagnitude);
+            maxSqrDistance = Mathf.Max(maxSqrDistance, (topLeft - origin).sqrMagnitude);
             maxSqrDistance = Mathf.Max(maxSqrDistance, (bottomRight - origin).sqrMagnitude);
+            maxSqrDistance = Mathf.Max(maxSqrDistance, (topRight - origin).sqrMagnitude);
 
             return Mathf.Sqrt(maxSqrDistance) * 1.05f;
         }
@@ -1362,8 +1362,7 @@ namespace Game
                     {
                         if (hitChainSystem.RegisterHit(false))
                         {
-                            float baseTickBrut = balanceConfig.BaseHitFpPerTick * hitChainSystem.CurrentCMul;
-                            fpSystem.AddHitChain(baseTickBrut);
+                            fpSystem.AddHitChain(balanceConfig.BaseHitFpPerTick * hitChainSystem.CurrentCMul);
                         }
 
                         if (enemy.IsBossMode)
@@ -1496,9 +1495,9 @@ namespace Game
                     continue;
                 }
 
-                Vector3 p = projectile.transform.position;
+                Vector3 projectilePosition = projectile.transform.position;
 
-                if (IsInsideIaiExcludedDownCone(playerPosition, p))
+                if (IsInsideIaiExcludedDownCone(playerPosition, projectilePosition))
                 {
                     continue;
                 }
@@ -1562,8 +1561,7 @@ namespace Game
 
             if (hitChainSystem.RegisterHit(false))
             {
-                float baseTickBrut = balanceConfig.BaseHitFpPerTick * hitChainSystem.CurrentCMul;
-                fpSystem.AddHitChain(baseTickBrut);
+                fpSystem.AddHitChain(balanceConfig.BaseHitFpPerTick * hitChainSystem.CurrentCMul);
             }
 
             SfxDirector.Play(bossDamageCue);
@@ -1593,10 +1591,7 @@ namespace Game
 
             iaiSlashEffectClearElapsedSeconds += deltaTime;
 
-            const float pulseStaggerStepSeconds = 0.009f;
-            const int pulseCount = 15;
-            const float pulseActiveWindowSeconds = 0.08f;
-            const float effectLifetimeSeconds = 0.20599999f;
+            const float effectLifetimeSeconds = (CombatEffectController.IaiSlashFrameCount - 1) * CombatEffectController.IaiSlashFrameDelaySeconds + CombatEffectController.IaiSlashFrameDurationSeconds;
 
             if (iaiSlashEffectClearElapsedSeconds > effectLifetimeSeconds)
             {
@@ -1606,29 +1601,26 @@ namespace Game
 
             iaiSlashEffectClearRoot = playerController.Position;
 
-            const float sweepStartDegrees = -45f;
-            const float sweepEndDegrees = 225f;
+            float sweepRadius = iaiSlashEffectClearRadius * CombatEffectController.IaiSlashBladeLengthRadiusFactor;
+            float bladeCollisionRadius = iaiSlashEffectClearRadius * CombatEffectController.IaiSlashCollisionRadiusFactor;
 
-            float sweepRadius = iaiSlashEffectClearRadius * 1.12f;
-            float bladeThickness = iaiSlashEffectClearRadius * 0.09f;
-
-            for (int i = 0; i < pulseCount; i++)
+            for (int i = 0; i < CombatEffectController.IaiSlashFrameCount; i++)
             {
-                float pulseStartSeconds = i * pulseStaggerStepSeconds;
+                float pulseStartSeconds = i * CombatEffectController.IaiSlashFrameDelaySeconds;
                 float pulseElapsed = iaiSlashEffectClearElapsedSeconds - pulseStartSeconds;
-                if (pulseElapsed < 0f || pulseElapsed > pulseActiveWindowSeconds)
+                if (pulseElapsed < 0f || pulseElapsed > CombatEffectController.IaiSlashFrameDurationSeconds)
                 {
                     continue;
                 }
 
-                float t = i / (float)(pulseCount - 1);
-                float angleDegrees = Mathf.Lerp(sweepStartDegrees, sweepEndDegrees, t);
+                float t = i / (float)(CombatEffectController.IaiSlashFrameCount - 1);
+                float angleDegrees = Mathf.Lerp(CombatEffectController.IaiSlashStartAngleDegrees, CombatEffectController.IaiSlashEndAngleDegrees, t);
                 float angleRad = angleDegrees * Mathf.Deg2Rad;
                 Vector2 direction = new Vector2(Mathf.Cos(angleRad), Mathf.Sin(angleRad));
 
                 Vector2 start = iaiSlashEffectClearRoot;
                 Vector2 end = start + (direction * sweepRadius);
-                int clearedBullets = ClearEnemyProjectilesIntersectingIaiBlade(start, end, bladeThickness);
+                int clearedBullets = ClearEnemyProjectilesIntersectingIaiBlade(start, end, bladeCollisionRadius);
                 AddIaiClearFp(clearedBullets);
             }
         }
@@ -1789,7 +1781,7 @@ namespace Game
                 RetryPractice();
             }
 
-            if (GUI.Button(new Rect(panel.x + 222f, panel.y + 112f, 170f, 42f), UiTextCatalog.StrongerShopTitle))
+            if (GUI.Button(new Rect(panel.x + 222f, panel.y + 112f, 170f, 42f), UiTextCatalog.UpgradeShopTitle))
             {
                 LoadMetaHubAfterPractice();
             }

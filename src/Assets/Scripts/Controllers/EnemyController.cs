@@ -536,8 +536,7 @@ namespace Game.Controllers
                 return;
             }
 
-            Vector3 currentPosition = transform.position;
-            nonBossMoveLerpStart = currentPosition;
+            nonBossMoveLerpStart = transform.position;
             nonBossMoveTarget = ResolveRandomRangeTarget();
             nonBossRetargetTimer = Mathf.Max(0.05f, nonBossMoveConfig.randomRetargetSeconds);
             nonBossMoveLerpElapsed = 0f;
@@ -632,8 +631,7 @@ namespace Game.Controllers
             float dashDuration = Mathf.Max(0.05f, nonBossMoveConfig.telegraphDashSeconds);
             nonBossDashTimer += deltaTime;
             float normalized = Mathf.Clamp01(nonBossDashTimer / dashDuration);
-            Vector3 dashPosition = Vector3.Lerp(nonBossDashStart, nonBossDashEnd, normalized);
-            transform.position = dashPosition;
+            transform.position = Vector3.Lerp(nonBossDashStart, nonBossDashEnd, normalized);
             SetMoveTelegraphVisible(false);
 
             if (normalized < 1f)
@@ -677,19 +675,19 @@ namespace Game.Controllers
         private void RefreshNonBossTelegraphDirection()
         {
             Vector3 source = transform.position;
-            Vector3 target = Vector3.down;
+            Vector3 direction = Vector3.down;
             if (playerTransform != null)
             {
-                target = playerTransform.position - source;
-                target.z = 0f;
+                direction = playerTransform.position - source;
+                direction.z = 0f;
             }
 
-            if (target.sqrMagnitude <= 0.0001f)
+            if (direction.sqrMagnitude <= 0.0001f)
             {
-                target = Vector3.down;
+                direction = Vector3.down;
             }
 
-            nonBossTelegraphDirection = target.normalized;
+            nonBossTelegraphDirection = direction.normalized;
         }
 
         private float ResolveNonBossMoveSpeed()
@@ -2262,7 +2260,7 @@ namespace Game.Controllers
             }
         }
 
-        public bool ClearActiveLasersWithinRadius(Vector2 center, float radius)
+        public bool ClearAllActiveHazardsWithinRadius(Vector2 center, float radius)
         {
             return ClearActiveHazardsWithinRadius(center, radius, respectIaiEligibility: false);
         }
@@ -2348,7 +2346,7 @@ namespace Game.Controllers
                 ? Vector2.down
                 : laser.Direction.normalized;
             Vector2 side = new Vector2(-axis.y, axis.x);
-            float profileScale = 1f;
+            float profileScale;
             Vector2 hitOffset = Vector2.zero;
             beamRadius = Mathf.Max(0.01f, laser.Width * 0.5f * laser.ScaleMultiplier);
 
@@ -2462,7 +2460,7 @@ namespace Game.Controllers
             {
                 aimTarget = ResolveExtendedTrackTarget(
                     laser.Origin,
-                    (Vector2)playerTransform.position);
+                    playerTransform.position);
             }
 
             if (forceLock

@@ -25,10 +25,10 @@ namespace Game.Controllers
             activeEnemies.Capacity = Mathf.Max(activeEnemies.Capacity, poolSize);
 
             for (int i = poolSize - 1; i >= 0; i--){
-                EnemyController e = Instantiate(enemyPrefab, transform);
-                ConfigureEditorInstance(e.gameObject);
-                e.Initialize(this, i);
-                allEnemies[i] = e;
+                EnemyController enemy = Instantiate(enemyPrefab, transform);
+                ConfigureEditorInstance(enemy.gameObject);
+                enemy.Initialize(this, i);
+                allEnemies[i] = enemy;
                 freeIndices.Push(i);
             }
         }
@@ -101,7 +101,7 @@ namespace Game.Controllers
 
             if (index >= 0)
             {
-                int foundIndex = -1;
+                int foundIndex;
                 if (index < activeEnemies.Count && ReferenceEquals(activeEnemies[index], enemy)) {
                     foundIndex = index;
                 } else {
@@ -158,10 +158,10 @@ namespace Game.Controllers
             activeEnemies.Clear();
             activeEnemies.Capacity = Mathf.Max(activeEnemies.Capacity, existing.Length);
             for (int i = existing.Length - 1; i >= 0; i--){
-                EnemyController e = existing[i];
-                ConfigureEditorInstance(e.gameObject);
-                e.Initialize(this, i);
-                allEnemies[i] = e;
+                EnemyController enemy = existing[i];
+                ConfigureEditorInstance(enemy.gameObject);
+                enemy.Initialize(this, i);
+                allEnemies[i] = enemy;
                 freeIndices.Push(i);
             }
             return true;

@@ -195,8 +195,7 @@ namespace Game.Controllers
             if (lines != null && lineIndex >= 0 && lineIndex < lines.Length)
             {
                 currentLineElapsedTime += Time.unscaledDeltaTime;
-                var sequenceTime = sequenceElapsedTime + Time.unscaledDeltaTime;
-                sequenceElapsedTime = Mathf.Min(sequenceTime, currentLineEndTime);
+                sequenceElapsedTime = Mathf.Min(sequenceElapsedTime + Time.unscaledDeltaTime, currentLineEndTime);
             }
 
             TickOverlayCollisions();
@@ -813,7 +812,7 @@ namespace Game.Controllers
             DrawSolid(full, new Color(0.02f, 0.03f, 0.05f, 0.96f));
             DrawAreaBackground(full, runtimeFullScreenBackground, EventSequenceData.LineVisualArea.FullScreen);
             DrawRuntimeOverlaySprites(full, EventSequenceData.LineVisualArea.FullScreen);
-            DrawTopControlButtons();
+            DrawControlButtons();
 
             if (selectionMode)
             {
@@ -856,10 +855,9 @@ namespace Game.Controllers
             HandleClickAdvance();
         }
 
-        private void DrawTopControlButtons()
+        private void DrawControlButtons()
         {
             // Bottom-left stack: Info, Talk, then Skip.
-            var fullWidth = LogicalScreenUtility.Width;
             var fullHeight = LogicalScreenUtility.Height;
             var buttonWidth = 124f;
             var buttonHeight = 38f;
@@ -1159,8 +1157,7 @@ namespace Game.Controllers
             SfxDirector.Play(choice.sfxCue == SfxCueId.None ? buttonSubmitCue : choice.sfxCue);
             CommitCurrentLineKeyframesToEnd();
             lineChoiceActive = false;
-            var targetIndex = lines == null ? 0 : Mathf.Clamp(choice.targetLineIndex, 0, lines.Length - 1);
-            lineIndex = targetIndex;
+            lineIndex = lines == null ? 0 : Mathf.Clamp(choice.targetLineIndex, 0, lines.Length - 1);
             RenderCurrentLine();
         }
 
@@ -1194,8 +1191,7 @@ namespace Game.Controllers
             DrawSolid(portrait, new Color(0.07f, 0.09f, 0.12f, 0.28f));
             DrawAreaBackground(portrait, runtimePortraitAreaBackground, EventSequenceData.LineVisualArea.PortraitArea);
             DrawRuntimeOverlaySprites(portrait, EventSequenceData.LineVisualArea.PortraitArea);
-            var gameOverlayVis = portrait;
-            DrawFramedPortrait(gameOverlayVis, CurrentPortraitSprite(), gameOverlayPipBossPadding);
+            DrawFramedPortrait(portrait, CurrentPortraitSprite(), gameOverlayPipBossPadding);
 
             if (!showDialogueOverlay)
             {
@@ -1425,15 +1421,14 @@ namespace Game.Controllers
                 return runtimeLeftPortrait != null ? runtimeLeftPortrait : runtimeRightPortrait;
             }
 
-            var side = lines[lineIndex].side;
-            return ResolveCurrentPortraitSpriteForSide(side);
+            return ResolveCurrentPortraitSpriteForSide(lines[lineIndex].side);
         }
 
         private void DrawFramedPortrait(Rect frameRect, Sprite sprite, float bossPadding)
         {
-            var t = Mathf.Clamp01(bossPadding);
-            var padX = frameRect.width * t;
-            var padY = frameRect.height * t;
+            var paddingRatio = Mathf.Clamp01(bossPadding);
+            var padX = frameRect.width * paddingRatio;
+            var padY = frameRect.height * paddingRatio;
             var portraitArea = new Rect(
                 frameRect.x + padX,
                 frameRect.y + padY,
@@ -2499,10 +2494,10 @@ namespace Game.Controllers
                     playArea.y + playArea.height * position.y - height * 0.5f,
                     width,
                     height);
-                var prev2 = GUI.color;
-                var color2 = runtime.tint;
-                color2.a = Mathf.Clamp01(alpha);
-                GUI.color = color2;
+                var previousGuiColor = GUI.color;
+                var drawColor = runtime.tint;
+                drawColor.a = Mathf.Clamp01(alpha);
+                GUI.color = drawColor;
                 if (runtime.sprite != null)
                 {
                     DrawSpriteContain(runtime.sprite, target);
@@ -2511,7 +2506,7 @@ namespace Game.Controllers
                 {
                     DrawSolid(target, new Color(1f, 0.85f, 0.2f, 0.85f));
                 }
-                GUI.color = prev2;
+                GUI.color = previousGuiColor;
             }
         }
 

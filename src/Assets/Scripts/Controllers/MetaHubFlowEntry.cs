@@ -298,7 +298,7 @@ namespace Game.Controllers
             float iaiChargeReduction = MetaUpgradeState.GetTotalIntEffect(upgradeDatabase, UpgradeEffectType.IaiChargeTimeReduction) * UpgradeUnitScale;
             float iaiRadiusAdd = MetaUpgradeState.GetTotalIntEffect(upgradeDatabase, UpgradeEffectType.IaiClearRadiusAdd) * UpgradeUnitScale;
 
-            GUI.Label(new Rect(20f, 20f, 640f, 24f), Game.UI.UiTextCatalog.StrongerShopTitle + ": " + Game.UI.UiTextCatalog.StartNextLoop);
+            GUI.Label(new Rect(20f, 20f, 640f, 24f), Game.UI.UiTextCatalog.UpgradeShopTitle + ": " + Game.UI.UiTextCatalog.StartNextLoop);
             GUI.Label(new Rect(20f, 48f, 640f, 24f), string.Format("{0}: {1}   {2}: {3}", Game.UI.UiTextCatalog.WalletLabel, wallet, Game.UI.UiTextCatalog.LoopCountLabel, loopCount));
             GUI.Label(new Rect(20f, 76f, 700f, 24f), string.Format("{0}: +{1}", Game.UI.UiTextCatalog.BombBonus, bombBonus));
             GUI.Label(new Rect(20f, 100f, 980f, 24f), string.Format("{0}: +{1:0.0}  (stacks {2})  {3}: +{4}  {5}: {6}  {7}: {8} -{9:0.00}s  {10} +{11:0.00}", Game.UI.UiTextCatalog.AttackAdd, attackStacks * 0.1f, attackStacks, Game.UI.UiTextCatalog.Revive, revive, Game.UI.UiTextCatalog.Bits, bits, Game.UI.UiTextCatalog.IaiBase, Game.UI.UiTextCatalog.Charge, iaiChargeReduction, Game.UI.UiTextCatalog.Radius, iaiRadiusAdd));

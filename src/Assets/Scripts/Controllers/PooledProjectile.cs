@@ -485,7 +485,7 @@ namespace Game.Controllers
             var direction = (Vector2)(hasVisualAccelerationDirection ? visualAccelerationDirection : acceleration);
             if (direction.sqrMagnitude <= 0.0001f)
             {
-                direction = (Vector2)(hasVisualMotionDirection ? visualMotionDirection : velocity);
+                direction = hasVisualMotionDirection ? visualMotionDirection : velocity;
             }
 
             if (direction.sqrMagnitude <= 0.0001f)

@@ -106,7 +106,7 @@ namespace Game.Controllers
             int activeIndex = projectile.ActiveIndex;
             if (activeIndex >= 0)
             {
-                int removeIndex = -1;
+                int removeIndex;
                 if (activeIndex < activeItems.Count && ReferenceEquals(activeItems[activeIndex], projectile))
                 {
                     removeIndex = activeIndex;

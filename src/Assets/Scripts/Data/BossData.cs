@@ -1023,7 +1023,7 @@ namespace Game.Data
                 }
 
                 var preferred = GetPreferredBaselinePattern(attackElement.mainPattern.pattern);
-                attackElement.mainPattern = IsOverlapPatternUninitialized(attackElement.mainPattern)
+                attackElement.mainPattern = IsPatternUninitialized(attackElement.mainPattern)
                     ? preferred
                     : MergeWithBaseline(attackElement.mainPattern, preferred);
 
@@ -1033,7 +1033,7 @@ namespace Game.Data
                     {
                         var overlap = attackElement.overlaps[j];
                         var preferredOverlap = GetPreferredBaselinePattern(overlap.pattern.pattern);
-                        overlap.pattern = IsOverlapPatternUninitialized(overlap.pattern)
+                        overlap.pattern = IsPatternUninitialized(overlap.pattern)
                             ? preferredOverlap
                             : MergeWithBaseline(overlap.pattern, preferredOverlap);
                         attackElement.overlaps[j] = overlap;
@@ -1075,7 +1075,7 @@ namespace Game.Data
                         }
 
                         var preferred = GetPreferredBaselinePattern(element.attackElement.mainPattern.pattern);
-                        element.attackElement.mainPattern = IsOverlapPatternUninitialized(element.attackElement.mainPattern)
+                        element.attackElement.mainPattern = IsPatternUninitialized(element.attackElement.mainPattern)
                             ? preferred
                             : MergeWithBaseline(element.attackElement.mainPattern, preferred);
 
@@ -1085,7 +1085,7 @@ namespace Game.Data
                             {
                                 var overlap = element.attackElement.overlaps[k];
                                 var preferredOverlap = GetPreferredBaselinePattern(overlap.pattern.pattern);
-                                overlap.pattern = IsOverlapPatternUninitialized(overlap.pattern)
+                                overlap.pattern = IsPatternUninitialized(overlap.pattern)
                                     ? preferredOverlap
                                     : MergeWithBaseline(overlap.pattern, preferredOverlap);
                                 element.attackElement.overlaps[k] = overlap;
@@ -1620,7 +1620,7 @@ namespace Game.Data
         public PatternShotConfig ResolvePatternWithBaseline(PatternShotConfig source)
         {
             var baseline = GetPreferredBaselinePattern(source.pattern);
-            if (IsOverlapPatternUninitialized(source))
+            if (IsPatternUninitialized(source))
             {
                 return baseline;
             }
@@ -1628,7 +1628,7 @@ namespace Game.Data
             return MergeWithBaseline(source, baseline);
         }
 
-        private static bool IsOverlapPatternUninitialized(PatternShotConfig pattern)
+        private static bool IsPatternUninitialized(PatternShotConfig pattern)
         {
             return pattern.shotIntervalSeconds <= 0f &&
                 pattern.projectileSpeedMultiplier <= 0f &&
@@ -1763,9 +1763,9 @@ namespace Game.Data
 
             for (var i = 0; i < phases.Length; i++)
             {
-                var p = phases[i];
-                EnsurePhaseDefaults(ref p);
-                phases[i] = p;
+                var phase = phases[i];
+                EnsurePhaseDefaults(ref phase);
+                phases[i] = phase;
             }
         }
     }

@@ -120,7 +120,7 @@ namespace Game.Systems
             var enemies = enemyPool.ActiveEnemies;
             for (int i = 0; i < enemies.Count; i++)
             {
-                enemies[i]?.ClearActiveLasersWithinRadius(playerPosition, clearRadius);
+                enemies[i]?.ClearAllActiveHazardsWithinRadius(playerPosition, clearRadius);
             }
         }
     }

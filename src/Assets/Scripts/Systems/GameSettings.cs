@@ -763,8 +763,8 @@ namespace Game.Systems
             if (enforceMinimumWindowSize)
             {
                 LogicalScreenUtility.EnforceMinimumWindowSize();
-                width = Mathf.Max(width, 960);
-                height = Mathf.Max(height, 540);
+                width = Mathf.Max(width, LogicalScreenUtility.MinimumWindowWidth);
+                height = Mathf.Max(height, LogicalScreenUtility.MinimumWindowHeight);
             }
 
             if (!force && width == lastScreenWidth && height == lastScreenHeight)
@@ -791,16 +791,15 @@ namespace Game.Systems
 
         private static Rect ComputeLetterboxRect(int width, int height)
         {
-            const float targetAspect = 16f / 9f;
-            float currentAspect = (float)width / (float)height;
+            float currentAspect = (float)width / height;
 
-            if (currentAspect > targetAspect)
+            if (currentAspect > LogicalScreenUtility.TargetAspect)
             {
-                float normalizedWidth = targetAspect / currentAspect;
+                float normalizedWidth = LogicalScreenUtility.TargetAspect / currentAspect;
                 return new Rect((1f - normalizedWidth) * 0.5f, 0f, normalizedWidth, 1f);
             }
 
-            float normalizedHeight = currentAspect / targetAspect;
+            float normalizedHeight = currentAspect / LogicalScreenUtility.TargetAspect;
             float normalizedY = (1f - normalizedHeight) * 0.5f;
             return new Rect(0f, normalizedY, 1f, normalizedHeight);
         }

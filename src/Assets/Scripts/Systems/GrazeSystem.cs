@@ -149,8 +149,8 @@ namespace Game.Systems
 
                 lastGrazeFrameByPoolIndex[poolIndex] = currentFrame;
                 float chainGrazeBonus = balanceConfig.EvaluateChainGrazeBonus(chainSystem.ChainCount);
-                float baseFp = balanceConfig.BaseGrazeFp * densityMultiplier * gMul * chainGrazeBonus;
-                fpSystem.AddGraze(baseFp);
+                float grazeFp = balanceConfig.BaseGrazeFp * densityMultiplier * gMul * chainGrazeBonus;
+                fpSystem.AddGraze(grazeFp);
                 onGraze?.Invoke(playerTransform.position, projectile.transform.position);
                 gCharge = Mathf.Min(balanceConfig.GChargeMax, gCharge + balanceConfig.GChargePerGraze);
                 gMul = balanceConfig.EvaluateGMul(gCharge);

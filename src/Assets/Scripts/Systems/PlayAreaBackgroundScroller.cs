@@ -159,15 +159,15 @@ namespace Game.Systems
                 return;
 
             float cameraCenterX = (left + right) * 0.5f;
-            float centerY = (bottom + top) * 0.5f;
+            float cameraCenterY = (bottom + top) * 0.5f;
 
             if (stageTimelineData != null && stageTimelineData.PlayAreaXMax > stageTimelineData.PlayAreaXMin)
             {
                 cameraCenterX = (stageTimelineData.PlayAreaXMin + stageTimelineData.PlayAreaXMax) * 0.5f;
             }
 
-            float centerX = cameraCenterX - (Mathf.Clamp01(normalizedPosition.x) - 0.5f) * spriteWidth;
-            float finalPosY = centerY - (Mathf.Clamp01(normalizedPosition.y) - 0.5f) * spriteHeight;
+            float finalPosX = cameraCenterX - (Mathf.Clamp01(normalizedPosition.x) - 0.5f) * spriteWidth;
+            float finalPosY = cameraCenterY - (Mathf.Clamp01(normalizedPosition.y) - 0.5f) * spriteHeight;
 
             // 배경이 화면 밖까지 스크롤되지 않도록 최종 위치를 보정.
             float minPosX = right - spriteWidth * 0.5f;
@@ -177,7 +177,7 @@ namespace Game.Systems
 
             if (minPosX <= maxPosX)
             {
-                centerX = Mathf.Clamp(centerX, minPosX, maxPosX);
+                finalPosX = Mathf.Clamp(finalPosX, minPosX, maxPosX);
             }
 
             if (minPosY <= maxPosY)
@@ -185,7 +185,7 @@ namespace Game.Systems
                 finalPosY = Mathf.Clamp(finalPosY, minPosY, maxPosY);
             }
 
-            tr.position = new Vector3(centerX, finalPosY, tr.position.z);
+            tr.position = new Vector3(finalPosX, finalPosY, tr.position.z);
         }
 
         private static Vector2 ClampNormalized(Vector2 value)

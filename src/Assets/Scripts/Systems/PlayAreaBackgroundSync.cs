@@ -307,11 +307,11 @@ namespace Game.Systems
             }
 
             Rect rect = syncReferenceSprite.rect;
-            float spriteWidthInPixels = rect.width / syncReferenceSprite.pixelsPerUnit;
-            float spriteHeightInPixels = rect.height / syncReferenceSprite.pixelsPerUnit;
+            float spriteWidthInUnits = rect.width / syncReferenceSprite.pixelsPerUnit;
+            float spriteHeightInUnits = rect.height / syncReferenceSprite.pixelsPerUnit;
 
-            float worldWidth = spriteWidthInPixels * Mathf.Abs(scale.x);
-            float worldHeight = spriteHeightInPixels * Mathf.Abs(scale.y);
+            float worldWidth = spriteWidthInUnits * Mathf.Abs(scale.x);
+            float worldHeight = spriteHeightInUnits * Mathf.Abs(scale.y);
 
             float halfWidth = worldWidth * 0.5f;
             float halfHeight = worldHeight * 0.5f;
@@ -1292,7 +1292,7 @@ namespace Game.Systems
             }
 
             float pixelsPerUnit = fallbackSprite != null ? Mathf.Max(1f, fallbackSprite.pixelsPerUnit) : 100f;
-            float worldWidth = Mathf.Max(1f, (float)clip.width) / pixelsPerUnit;
+            float worldWidth = Mathf.Max(1f, clip.width) / pixelsPerUnit;
             if (worldWidth > maxWidth)
             {
                 maxWidth = worldWidth;
@@ -1334,8 +1334,6 @@ namespace Game.Systems
                 return;
             }
 
-            float backgroundRightEdge = playAreaRight;
-
             if (backfillRenderer != null)
             {
                 SyncBackfill(
@@ -1350,7 +1348,7 @@ namespace Game.Systems
             float pipFrameZ = 0f;
             float bossZ = 0f;
 
-            float frameLeft = backgroundRightEdge;
+            float frameLeft = playAreaRight;
             float frameRight = viewRight;
             float frameBottom = viewBottom;
             float frameTop = viewTop;
@@ -1570,61 +1568,61 @@ namespace Game.Systems
                 !TryGetSpriteSize(pipFrameUnderRight, out float drWidth, out float drHeight) ||
                 !TryGetSpriteSize(pipFrameAbove, out _, out float aboveHeight) ||
                 !TryGetSpriteSize(pipFrameUnder, out _, out float underHeight) ||
-                !TryGetSpriteSize(pipFrameLeft, out float sideWidth, out _) ||
+                !TryGetSpriteSize(pipFrameLeft, out float leftSideWidth, out _) ||
                 !TryGetSpriteSize(pipFrameRight, out float rightSideWidth, out _))
             {
                 return;
             }
 
-            float left0 = Mathf.Max(ulWidth, dlWidth);
-            float right0 = Mathf.Max(urWidth, drWidth);
-            float top0 = Mathf.Max(ulHeight, urHeight);
-            float bottom0 = Mathf.Max(dlHeight, drHeight);
+            float leftCornerWidth = Mathf.Max(ulWidth, dlWidth);
+            float rightCornerWidth = Mathf.Max(urWidth, drWidth);
+            float topCornerHeight = Mathf.Max(ulHeight, urHeight);
+            float bottomCornerHeight = Mathf.Max(dlHeight, drHeight);
             float widthScale = 1f;
-            float totalHorizontal = left0 + right0;
+            float totalHorizontal = leftCornerWidth + rightCornerWidth;
             if (totalHorizontal > frameWidth)
             {
                 widthScale = frameWidth / totalHorizontal;
             }
 
             float heightScale = 1f;
-            float totalVertical = top0 + bottom0;
+            float totalVertical = topCornerHeight + bottomCornerHeight;
             if (totalVertical > frameHeight)
             {
                 heightScale = frameHeight / totalVertical;
             }
 
-            left0 *= widthScale;
-            right0 *= widthScale;
-            top0 *= heightScale;
-            bottom0 *= heightScale;
+            leftCornerWidth *= widthScale;
+            rightCornerWidth *= widthScale;
+            topCornerHeight *= heightScale;
+            bottomCornerHeight *= heightScale;
 
-            float contentWidth = Mathf.Max(0f, frameWidth - left0 - right0);
-            float contentHeight = Mathf.Max(0f, frameHeight - top0 - bottom0);
+            float contentWidth = Mathf.Max(0f, frameWidth - leftCornerWidth - rightCornerWidth);
+            float contentHeight = Mathf.Max(0f, frameHeight - topCornerHeight - bottomCornerHeight);
             float scaledAboveHeight = aboveHeight * heightScale;
             float scaledUnderHeight = underHeight * heightScale;
-            float scaledSideWidth = sideWidth * widthScale;
+            float scaledLeftSideWidth = leftSideWidth * widthScale;
             float scaledRightSideWidth = rightSideWidth * widthScale;
 
-            float topCenterX = left + left0 * 0.5f;
-            float rightCenterX = right - right0 * 0.5f;
-            float topY = top - top0 * 0.5f;
-            float bottomY = bottom + bottom0 * 0.5f;
+            float leftCenterX = left + leftCornerWidth * 0.5f;
+            float rightCenterX = right - rightCornerWidth * 0.5f;
+            float topY = top - topCornerHeight * 0.5f;
+            float bottomY = bottom + bottomCornerHeight * 0.5f;
 
-            float middleCenterX = left + left0 + contentWidth * 0.5f;
-            float middleCenterY = bottom + bottom0 + contentHeight * 0.5f;
+            float middleCenterX = left + leftCornerWidth + contentWidth * 0.5f;
+            float middleCenterY = bottom + bottomCornerHeight + contentHeight * 0.5f;
             float aboveCenterY = top - scaledAboveHeight * 0.5f;
             float underCenterY = bottom + scaledUnderHeight * 0.5f;
-            float sideLeftX = left + scaledSideWidth * 0.5f;
+            float sideLeftX = left + scaledLeftSideWidth * 0.5f;
             float sideRightX = right - scaledRightSideWidth * 0.5f;
 
-            SyncRendererBySize(pipFrameUpperLeft, topCenterX, topY, z, left0, top0);
-            SyncRendererBySize(pipFrameUpperRight, rightCenterX, topY, z, right0, top0);
-            SyncRendererBySize(pipFrameUnderLeft, topCenterX, bottomY, z, left0, bottom0);
-            SyncRendererBySize(pipFrameUnderRight, rightCenterX, bottomY, z, right0, bottom0);
+            SyncRendererBySize(pipFrameUpperLeft, leftCenterX, topY, z, leftCornerWidth, topCornerHeight);
+            SyncRendererBySize(pipFrameUpperRight, rightCenterX, topY, z, rightCornerWidth, topCornerHeight);
+            SyncRendererBySize(pipFrameUnderLeft, leftCenterX, bottomY, z, leftCornerWidth, bottomCornerHeight);
+            SyncRendererBySize(pipFrameUnderRight, rightCenterX, bottomY, z, rightCornerWidth, bottomCornerHeight);
             SyncRendererBySize(pipFrameAbove, middleCenterX, aboveCenterY, z, contentWidth, scaledAboveHeight);
             SyncRendererBySize(pipFrameUnder, middleCenterX, underCenterY, z, contentWidth, scaledUnderHeight);
-            SyncRendererBySize(pipFrameLeft, sideLeftX, middleCenterY, z, scaledSideWidth, contentHeight);
+            SyncRendererBySize(pipFrameLeft, sideLeftX, middleCenterY, z, scaledLeftSideWidth, contentHeight);
             SyncRendererBySize(pipFrameRight, sideRightX, middleCenterY, z, scaledRightSideWidth, contentHeight);
         }
 

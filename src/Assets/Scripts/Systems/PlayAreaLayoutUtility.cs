@@ -66,8 +66,8 @@ namespace Game.Systems
             float screenTop = Mathf.InverseLerp(camBottom, camTop, yMaxWorld) * screenHeight;
 
             float topFromTop = screenHeight - screenTop;
-            float heightFromTop = screenHeight - screenBottom;
-            var rect = Rect.MinMaxRect(screenLeft, topFromTop, screenRight, heightFromTop);
+            float bottomFromTop = screenHeight - screenBottom;
+            var rect = Rect.MinMaxRect(screenLeft, topFromTop, screenRight, bottomFromTop);
 
             rect.xMin = Mathf.Clamp(rect.xMin, 0f, Mathf.Max(0f, screenWidth - minWidth));
             rect.xMax = Mathf.Clamp(rect.xMax, rect.xMin + minWidth, Mathf.Max(rect.xMin + minWidth, screenWidth - rightPanelMinWidth));

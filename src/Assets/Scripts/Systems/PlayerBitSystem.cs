@@ -321,7 +321,7 @@ namespace Game.Systems
                 spriteMaxSize = Mathf.Max(size.x, size.y);
             }
 
-            float scale = spriteMaxSize <= MinDirectionSqrMagnitude ? targetWorldSize : targetWorldSize / spriteMaxSize;
+            float scale = spriteMaxSize <= 0.0001f ? targetWorldSize : targetWorldSize / spriteMaxSize;
             bitTransform.localScale = new Vector3(scale, scale, 1f);
         }
 

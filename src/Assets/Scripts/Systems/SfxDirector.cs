@@ -542,9 +542,9 @@ namespace Game.Systems
             }
 
             sourceIndex = sourceCursor;
-            var firstSource = sources[sourceIndex];
+            var fallbackSource = sources[sourceIndex];
             sourceCursor = (sourceCursor + 1) % sources.Length;
-            return firstSource;
+            return fallbackSource;
         }
 
         private AudioSource AcquireVoiceSource()
@@ -560,8 +560,7 @@ namespace Game.Systems
                 }
             }
 
-            var fallbackIndex = voiceSourceCursor;
-            var fallbackSource = voiceSources[fallbackIndex];
+            var fallbackSource = voiceSources[voiceSourceCursor];
             voiceSourceCursor = (voiceSourceCursor + 1) % voiceSources.Length;
             return fallbackSource;
         }

@@ -108,8 +108,7 @@ namespace Game.UI
                 float angle = Mathf.Lerp(startRotations[i], endRotations[i], progress);
                 effectTransforms[i].rotation = Quaternion.Euler(0f, 0f, angle);
 
-                Color color = Color.Lerp(startColors[i], endColors[i], progress);
-                effectRenderers[i].color = color;
+                effectRenderers[i].color = Color.Lerp(startColors[i], endColors[i], progress);
             }
         }
 
@@ -126,7 +125,7 @@ namespace Game.UI
             dir /= len;
             Vector3 tangent = new Vector3(-dir.y, dir.x, 0f);
             Vector3 contact = (playerPosition + bulletPosition) * 0.5f;
-            Color white = new Color(1f, 0.95f, 0.45f, 1f);
+            Color paleYellow = new Color(1f, 0.95f, 0.45f, 1f);
             Color orange = new Color(1f, 0.45f, 0.15f, 0.85f);
             Color fade = new Color(1f, 0.2f, 0.05f, 0f);
 
@@ -138,7 +137,7 @@ namespace Game.UI
                 Vector3 velocity = (tangent * side * along + dir * jitter) * Random.Range(1.35f, 2.2f);
                 float sparkDuration = Random.Range(0.12f, 0.2f);
                 float sparkScale = Random.Range(0.04f, 0.07f);
-                Spawn(contact, velocity, sparkScale, 0.015f, sparkDuration, i == 0 ? white : orange, fade);
+                Spawn(contact, velocity, sparkScale, 0.015f, sparkDuration, i == 0 ? paleYellow : orange, fade);
             }
         }
 
@@ -179,7 +178,7 @@ namespace Game.UI
                 Vector3 outward = new Vector3(Mathf.Cos(trailRad), Mathf.Sin(trailRad), 0f);
                 Vector3 trailCenter = clearCenter + outward * radius * 0.64f;
                 float tangentAngle = startDeg + 90f;
-                SpawnSlash(trailCenter, outward * 0.35f, radius * 0.46f, radius * 0.18f, IaiSlashBladeThicknessRadiusFactor, tangentAngle - 8f, tangentAngle + 8f, baseCyan, fade, followTarget);
+                SpawnSlash(trailCenter, outward * 0.35f, radius * 0.46f, radius * 0.18f, 0.14f, tangentAngle - 8f, tangentAngle + 8f, baseCyan, fade, followTarget);
             }
 
             for (int frameIndex = 0; frameIndex < IaiSlashFrameCount; frameIndex++)
@@ -199,7 +198,7 @@ namespace Game.UI
                 float edgeT = (i * 7 % 22) / 21f;
                 float distance = Mathf.Lerp(radius * 0.28f, radius * 0.76f, edgeT);
                 Vector3 pos = clearCenter + outward * distance;
-                float scale = i % 5 == 0 ? radius * IaiSlashFrameDurationSeconds : radius * 0.048f;
+                float scale = i % 5 == 0 ? radius * 0.08f : radius * 0.048f;
                 Spawn(pos, outward * 1.25f, scale, radius * 0.012f, 0.18f, hotCyan, afterimageFade, followTarget);
             }
         }
@@ -264,10 +263,10 @@ namespace Game.UI
                 Vector3 velocity = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f);
                 float speed = 1.1f + (i % 3) * 0.35f;
                 float size = (i & 1) == 0 ? 0.22f : 0.16f;
-                float linger = (i & 1) == 0 ? 0.08f : 0.04f;
+                float endSize = (i & 1) == 0 ? 0.08f : 0.04f;
                 Color color = i % 4 == 0 ? cyan : (i % 3 == 0 ? gold : new Color(1f, 0.42f, 0.18f, 0.9f));
                 Color fadeColor = i % 4 == 0 ? cyanFade : fade;
-                Spawn(position, velocity * speed, size, linger, 0.55f, color, fadeColor);
+                Spawn(position, velocity * speed, size, endSize, 0.55f, color, fadeColor);
             }
         }
 
@@ -391,9 +390,9 @@ namespace Game.UI
                 }
             }
 
-            int oldestLikeIndex = nextIndex;
+            int recycledIndex = nextIndex;
             nextIndex = (nextIndex + 1) % count;
-            return oldestLikeIndex;
+            return recycledIndex;
         }
 
         private void Deactivate(int index)

@@ -73,7 +73,7 @@ namespace Game.UI
         private int lineChoiceSelectedIndex;
         private float currentLineDurationSeconds = 1f;
         private float currentLineElapsedTime;
-        private int collisionEffectCounter;
+        private int effectSpawnCounter;
 
         public bool IsActive => active;
 
@@ -138,7 +138,7 @@ namespace Game.UI
             lineTextActions.Clear();
             lineChoiceActive = false;
             currentLineChoices = Array.Empty<EventSequenceData.LineChoice>();
-            collisionEffectCounter = 0;
+            effectSpawnCounter = 0;
             runtimePlayAreaBackground = null;
             runtimePortraitAreaBackground = null;
             runtimeFullScreenBackground = null;
@@ -282,7 +282,7 @@ namespace Game.UI
             DrawRuntimeOverlaySprites(playRect, EventSequenceData.LineVisualArea.PlayArea);
             DrawRuntimeOverlaySprites(portraitRect, EventSequenceData.LineVisualArea.PortraitArea);
             DrawFramedPortrait(portraitRect, CurrentPortraitSprite(), portraitPadding);
-            DrawTopControlButtons();
+            DrawControlButtons();
 
             if (showDialogueOverlay)
             {
@@ -329,7 +329,7 @@ namespace Game.UI
             DrawSpriteCover(sprite, area, ResolveBackgroundScroll(targetArea));
         }
 
-        private void DrawTopControlButtons()
+        private void DrawControlButtons()
         {
             var margin = 20f;
             var leftX = margin;
@@ -365,9 +365,9 @@ namespace Game.UI
 
         private void DrawMessage(Rect rightPanel)
         {
-            var panelWidth = Mathf.Max(18f, rightPanel.width * 0.06f);
+            var sideMargin = Mathf.Max(18f, rightPanel.width * 0.06f);
             var panelHeight = Screen.height * 0.22f;
-            var panel = new Rect(rightPanel.x + panelWidth, Screen.height * 0.72f, Mathf.Max(120f, rightPanel.width - (panelWidth * 2f)), panelHeight);
+            var panel = new Rect(rightPanel.x + sideMargin, Screen.height * 0.72f, Mathf.Max(120f, rightPanel.width - (sideMargin * 2f)), panelHeight);
             DrawSolid(panel, new Color(0.07f, 0.08f, 0.11f, 0.94f));
             DrawSolid(new Rect(panel.x, panel.y, panel.width, 3f), new Color(0.55f, 0.75f, 1f, 0.9f));
 
@@ -1626,12 +1626,12 @@ namespace Game.UI
                 effectSize = new Vector2(0.12f, 0.12f);
             }
 
-            collisionEffectCounter++;
+            effectSpawnCounter++;
             var tint = action.tint.a > 0.001f ? action.tint : Color.white;
             tint.a = Mathf.Clamp01(effectAlpha);
             var runtime = new RuntimeOverlaySprite
             {
-                actorId = $"combat_line_effect_{collisionEffectCounter}",
+                actorId = $"combat_line_effect_{effectSpawnCounter}",
                 sprite = action.sprite,
                 normalizedPosition = effectPosition,
                 normalizedSize = effectSize,
@@ -1649,10 +1649,10 @@ namespace Game.UI
 
         private void SpawnCollisionEffect(EventSequenceData.LineVisualArea area, Vector2 position, Sprite sprite, float durationSeconds)
         {
-            collisionEffectCounter++;
+            effectSpawnCounter++;
             var runtime = new RuntimeOverlaySprite
             {
-                actorId = $"combat_collision_effect_{collisionEffectCounter}",
+                actorId = $"combat_collision_effect_{effectSpawnCounter}",
                 sprite = sprite,
                 normalizedPosition = position,
                 normalizedSize = new Vector2(0.12f, 0.12f),

@@ -60,16 +60,16 @@ namespace Game.UI
 
         private void UpdateFillRing(Vector3 center, float radius, float charge01)
         {
-            int segmentCount = Mathf.Max(1, Mathf.RoundToInt(SegmentCount * charge01));
+            int filledSegmentCount = Mathf.Max(1, Mathf.RoundToInt(SegmentCount * charge01));
 
-            for (int i = 0; i <= segmentCount; i++)
+            for (int i = 0; i <= filledSegmentCount; i++)
             {
                 float t = (float)i / SegmentCount;
                 float angleRad = Mathf.PI / 2f - t * Mathf.PI * 2f;
                 fillPoints[i] = center + new Vector3(Mathf.Cos(angleRad), Mathf.Sin(angleRad), 0f) * radius;
             }
 
-            fillRenderer.positionCount = segmentCount + 1;
+            fillRenderer.positionCount = filledSegmentCount + 1;
             fillRenderer.SetPositions(fillPoints);
         }
 

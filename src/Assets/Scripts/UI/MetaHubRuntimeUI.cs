@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using Game.Controllers;
 using Game.Data;
 using Game.Systems;
-using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
@@ -101,7 +99,7 @@ namespace Game.UI
             panelRect.offsetMin = Vector2.zero;
             panelRect.offsetMax = Vector2.zero;
 
-            Text titleText = CreateText("TitleText", panel.transform, runtimeFont, 42, TextAnchor.UpperLeft, UiTextCatalog.StrongerShopTitle, new Vector2(30f, -24f), new Vector2(900f, 70f));
+            CreateText("TitleText", panel.transform, runtimeFont, 42, TextAnchor.UpperLeft, UiTextCatalog.UpgradeShopTitle, new Vector2(30f, -24f), new Vector2(900f, 70f));
 
             walletText = CreateText("WalletText", panel.transform, runtimeFont, 28, TextAnchor.UpperLeft, string.Empty, new Vector2(32f, -100f), new Vector2(840f, 48f));
             loopText = CreateText("LoopText", panel.transform, runtimeFont, 28, TextAnchor.UpperLeft, string.Empty, new Vector2(32f, -148f), new Vector2(840f, 48f));

@@ -113,8 +113,7 @@ namespace Game.UI
             }
 
             int index = transform.GetSiblingIndex();
-            float normalized = 1f - Mathf.Clamp01(index / (float)(count - 1));
-            scrollRect.verticalNormalizedPosition = normalized;
+            scrollRect.verticalNormalizedPosition = 1f - Mathf.Clamp01(index / (float)(count - 1));
         }
     }
 }

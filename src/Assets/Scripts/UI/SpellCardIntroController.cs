@@ -99,15 +99,13 @@ namespace Game.UI
 
             float width = Mathf.Max(1f, Screen.width - 24f);
             float maxHeight = Mathf.Max(1f, Screen.height - 24f);
-            float x = width;
-            int fittingFontSize = ResolveFittingTitleFontSize(x, maxHeight);
-            titleStyle.fontSize = fittingFontSize;
-            float height = Mathf.Ceil(titleStyle.CalcHeight(titleContent, x));
+            titleStyle.fontSize = ResolveFittingTitleFontSize(width, maxHeight);
+            float height = Mathf.Ceil(titleStyle.CalcHeight(titleContent, width));
             height = Mathf.Min(height, maxHeight);
             float rectX = Mathf.Clamp(
-                Screen.width * currentTitleViewportPosition.x - x * 0.5f,
+                Screen.width * currentTitleViewportPosition.x - width * 0.5f,
                 TitleScreenPadding,
-                Screen.width - TitleScreenPadding - x);
+                Screen.width - TitleScreenPadding - width);
             float rectY = Mathf.Clamp(
                 Screen.height * currentTitleViewportPosition.y - height * 0.5f,
                 TitleScreenPadding,
@@ -115,7 +113,7 @@ namespace Game.UI
             Rect rect = new Rect(
                 rectX,
                 rectY,
-                x,
+                width,
                 height);
             GUI.Label(rect, currentTitle, titleStyle);
         }

@@ -2,7 +2,7 @@ namespace Game.UI
 {
     public static class UiTextCatalog
     {
-        public static string StrongerShopTitle => pick("強化ショップ", "META HUB", "METAHUB");
+        public static string UpgradeShopTitle => pick("強化ショップ", "META HUB", "METAHUB");
         public static string StartGame => pick("開始", "Start Game", "开始游戏");
         public static string Recollection => pick("回想", "Recollection", "回想");
         public static string Settings => pick("設定", "Settings", "设置");
