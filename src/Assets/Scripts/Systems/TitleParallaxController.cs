@@ -125,7 +125,7 @@ namespace Game.Systems
                 ? ResolveRuntimePointer()
                 : editorPreviewPointer;
             pointer = ApplyIdleMotion(pointer);
-            float deltaTime = Application.isPlaying ? Time.unscaledDeltaTime : 0.016666668f;
+            float deltaTime = Application.isPlaying ? Time.unscaledDeltaTime : 1f / 60f;
             float lerpFactor = smoothingSeconds <= 0f
                 ? 1f
                 : 1f - Mathf.Exp(-deltaTime / Mathf.Max(0.0001f, smoothingSeconds));
